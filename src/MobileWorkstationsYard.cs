@@ -33,6 +33,9 @@ namespace MobileWorkstations
         public string Show = "";
     }
 
+    // What stands on a yard spot.
+    public enum YardKind { Plot, Solar, Bed, Dew }
+
     // The yard spots a vehicle declares in its "workstations" properties, cached by vehicle name.
     public sealed class YardSpec
     {

@@ -23,6 +23,11 @@ namespace MobileWorkstations
         public const byte OpPlace = 17;
         public const byte OpCrateOpen = 18, OpCrateState = 19, OpCrateClose = 20, OpCrateLock = 21;
         public const byte OpStationSync = 22;
+        // The op bytes Stations sends by name.
+        public static class Op
+        {
+            public const byte Install = OpInstall, Remove = OpRemove, Open = OpOpen, Close = OpClose, StationPlace = OpPlace;
+        }
 
         // One package for the whole station, to every client but one.
         public static void StationToAll(EntityVehicle _v, int _slot, byte[] _bytes, int _allBut)
@@ -92,7 +97,7 @@ namespace MobileWorkstations
         // ---------------- Send helpers. Pick the wire by who we are. -------------
 
         // A client telling the server something.
-        public static void Request(byte _op, EntityVehicle _v, int _slot, string _block)
+        public static void Request(byte _op, EntityVehicle _v, int _slot, string _block = "")
         {
             CM.SendToServer(P().Setup(_op, _v.entityId, _slot, _block, 0, null));
         }
