@@ -64,7 +64,7 @@ namespace MobileWorkstations
         public bool UsesFuel => isModuleUsed != null && isModuleUsed.Length > 3 && isModuleUsed[3];
 
         /// <summary>Nothing in any slot and nothing queued.</summary>
-        public new bool IsEmpty
+        public bool IsEmpty
         {
             get
             {
@@ -81,7 +81,8 @@ namespace MobileWorkstations
             }
         }
 
-        /// <summary>Copies of every stack it holds: tools, fuel, input and output.</summary>
+        /// <summary>Copies of every stack it holds: tools, fuel, input, output, and the
+        /// ingredients of what is still queued, as cancelling the queue gives them back.</summary>
         public List<ItemStack> DropList()
         {
             List<ItemStack> _out = new List<ItemStack>();
@@ -90,6 +91,11 @@ namespace MobileWorkstations
                     foreach (ItemStack _s in _a)
                         if (_s != null && !_s.IsEmpty())
                             _out.Add(_s.Clone());
+            if (Queue != null)
+                foreach (RecipeQueueItem _q in Queue)
+                    if (_q != null && _q.Recipe != null && _q.Multiplier > 0)
+                        foreach (ItemStack _i in _q.Recipe.ingredients)
+                            _out.Add(new ItemStack(_i.itemValue.Clone(), _i.count * _q.Multiplier));
             return _out;
         }
 
