@@ -18,7 +18,7 @@ public class StartTests
         Assert.Equal("", StreamCompat.Missing);
         var owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(EntityVehicle), "GetActivationText")).Owners;
         Assert.Contains("com.lorviria.mobileworkstations", owners);
-        Assert.NotEmpty(Harmony.GetAllPatchedMethods().Where(m => m.DeclaringType == typeof(BlockToolSelection)));
+        Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(BlockToolSelection));
     }
 
     [Fact]
