@@ -206,10 +206,12 @@ public class EntityPlayerLocal : EntityPlayer
         LookDirection = (_worldPoint - (position + Vector3.up * EyeHeight)).normalized;
     }
 
+    // The spawn point is the bedroll in the player's persistent data, if there is one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public SpawnPosition GetSpawnPoint()
     {
-        return lastSpawnPosition;
+        PersistentPlayerData d = GameManager.Instance?.GetPersistentPlayerList().GetPlayerDataFromEntityID(entityId);
+        return d != null && d.HasBedrollPos ? new SpawnPosition(d.BedrollPos.ToVector3(), 0f) : default(SpawnPosition);
     }
 
     // The game keeps a spawn point only where the player's bedroll still stands in the world.

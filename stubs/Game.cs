@@ -274,10 +274,11 @@ public class AIDirector
 
 public static class EffectManager
 {
-    // No buffs or perks change a value in the stand-in: the base value comes back.
+    // No buffs or perks change a value in the stand-in: the entity's own base (a player harvests
+    // one, HarvestCount 1) else the given base comes back.
     public static float GetValue(PassiveEffects _effect, ItemValue _item, float _base, EntityAlive _entity, object _recipe, FastTags<TagGroup.Global> _tags, bool _a = true, bool _b = true, bool _c = true, bool _d = true, bool _e = true, int _count = 1, bool _f = true, bool _g = false)
     {
-        return _base;
+        return _entity is EntityPlayer && _effect == PassiveEffects.HarvestCount ? 1f : _base;
     }
 }
 
@@ -320,8 +321,15 @@ public class PersistentPlayerData
     public PlatformUserIdentifierAbs PrimaryId;
     public int EntityId = -1;
     public PlayerName PlayerName = new PlayerName();
-    public Vector3i BedrollPos;
+    private Vector3i bedrollPos;
     public bool HasBedrollPos;
+
+    // Setting the bedroll makes it the player's spawn point.
+    public Vector3i BedrollPos
+    {
+        get { return bedrollPos; }
+        set { bedrollPos = value; HasBedrollPos = true; }
+    }
     public bool ShownOnMap;
 
     public void ClearBedroll()

@@ -129,6 +129,16 @@ public class XUiC_DewCollectorWindowGroup : XUiController
         te = _te;
     }
 
+    // Host side: the player takes everything collected into the bag.
+    public void TakeAll()
+    {
+        ItemStack[] _items = te.Items;
+        for (int _i = 0; _i < _items.Length; _i++)
+            if (!_items[_i].IsEmpty() && xui.PlayerInventory.AddItem(_items[_i]))
+                _items[_i] = new ItemStack();
+        te.Items = _items;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnClose()
     {
