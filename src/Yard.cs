@@ -197,7 +197,7 @@ namespace MobileWorkstations
     public static bool Placeable (string _item)
     {
       var b = Block.GetBlockByName(_item, false);
-      return IsFarmPlot(_item) || IsSolarBank(_item) || IsCell(_item) || IsSeed(b) || IsBedroll(b);
+      return IsFarmPlot(_item) || IsSolarBank(_item) || IsCell(_item) || IsSeed(b) || IsBedroll(b) || _item == "cntDewCollector";
     }
 
     // ------------------------------------------------------------------ the world

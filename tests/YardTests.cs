@@ -132,7 +132,10 @@ public class YardTests
     {
         EntityVehicle v = Yard(3);
         TestGame.Hold("cntDewCollector");
-        Assert.True(TestGame.Pick(v, "mws_yard"));
+        P.HitInfo.bHitValid = true;
+        Assert.True(BlockToolSelection.Instance.ExecuteUseAction(P.inventory.holdingItemData, false, P.playerInput));
+        P.HitInfo.bHitValid = false;
+        Assert.StartsWith("cntDewCollector|", TestGame.Meta(v, "mws.yard3"));
         GUIWindowManager wm = LocalPlayerUI.GetUIForPlayer(P).windowManager;
         // While the other player has its window, it does not open here.
         Other(14, v, 3, "");
