@@ -274,8 +274,8 @@ public class AIDirector
 
 public static class EffectManager
 {
-    // No buffs or perks change a value in the stand-in: the entity's own base (a player harvests
-    // one, HarvestCount 1) else the given base comes back.
+    // No buffs or perks change a value in the stand-in: a player's own HarvestCount is 1, any
+    // other value comes back as given.
     public static float GetValue(PassiveEffects _effect, ItemValue _item, float _base, EntityAlive _entity, object _recipe, FastTags<TagGroup.Global> _tags, bool _a = true, bool _b = true, bool _c = true, bool _d = true, bool _e = true, int _count = 1, bool _f = true, bool _g = false)
     {
         return _entity is EntityPlayer && _effect == PassiveEffects.HarvestCount ? 1f : _base;
@@ -323,6 +323,7 @@ public class PersistentPlayerData
     public PlayerName PlayerName = new PlayerName();
     private Vector3i bedrollPos;
     public bool HasBedrollPos;
+    public bool ShownOnMap;
 
     // Setting the bedroll makes it the player's spawn point.
     public Vector3i BedrollPos
@@ -330,7 +331,6 @@ public class PersistentPlayerData
         get { return bedrollPos; }
         set { bedrollPos = value; HasBedrollPos = true; }
     }
-    public bool ShownOnMap;
 
     public void ClearBedroll()
     {
