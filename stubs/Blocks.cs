@@ -43,10 +43,11 @@ public class BlockShapeModelEntity : BlockShape
 {
     public string modelName = "";
 
-    // The stand-in has no models: the clone is an empty object named after the model.
+    // The stand-in has no meshes: the clone is an object named after the model, with one renderer.
     public Transform CloneModel(BlockValue _bv, Transform _parent)
     {
         Transform t = new GameObject(modelName != "" ? modelName : _bv.ToString()).transform;
+        t.gameObject.AddComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Game/Block"));
         t.SetParent(_parent, false);
         return t;
     }
