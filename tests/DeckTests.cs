@@ -103,6 +103,7 @@ public class DeckTests
         try
         {
             EntityVehicle v = Play.Vehicle("vehicleMwsLowbed");
+            Assert.DoesNotContain(v.GetActivationCommands(), c => c.commandId.StartsWith("mws_yard"));
             Assert.Equal("mwsDeckLow", Why(v, "forge", 1f, 0.5f));
             Assert.Equal("mwsDeckBlocked", Why(v, "cntWoodWritableCrate", 2.5f, 0.5f));
             TestGame.Hold("forge");
@@ -113,5 +114,65 @@ public class DeckTests
             Assert.Equal(1, Play.Count("forge"));
         }
         finally { Vehicle.PropertyMap.Remove("vehicleMwsLowbed"); }
+    }
+
+    [Fact]
+    public void TurnsSwapTheFootprintAndTheAimKeepsItOnTheDeck()
+    {
+        Assert.Equal(new Vector2Int(2, 1), DeckSpec.Footprint("forge", 0));
+        Assert.Equal(new Vector2Int(1, 2), DeckSpec.Footprint("forge", 3));
+        EntityVehicle v = Play.Vehicle();
+        DeckSpec d = SlotSpec.For(v).Decks[0];
+        SlotSpec.Slot s = d.SlotFor("forge", 2, 0, 1);
+        Assert.Equal(new Vector3(-0.5f, 0.8f, -0.5f), s.At);
+        Assert.Equal(90f, s.Yaw);
+        // Turning back from straight is three quarters; a new item starts straight again.
+        TestGame.Hold("workbench");
+        Block.GetBlockByName("workbench").RotateHoldingBlock(P.inventory.holdingItemData, false);
+        Assert.Equal(3, Decks.HeldRot(P));
+        Why(v, "forge", 2.9f, 0.5f);
+        Assert.Equal(0, Decks.AimRot);
+        // Aimed near the far edge, the footprint is pulled back onto the deck.
+        Assert.Equal(1, Decks.AimX);
+        Assert.True(Piece.TryParse("0,0,0,0,1", out Piece p) && p.Y == 1);
+        Assert.False(Piece.TryParse("0,0,0,0,-1", out _));
+    }
+
+    [Fact]
+    public void CratesStackOnlyOnCratesAndUnderTheHeadroom()
+    {
+        EntityVehicle v = Play.Vehicle();
+        foreach (var (b, at) in new[] { ("cntWoodWritableCrate", "0,0,0,0"), ("cntWoodWritableCrate", "0,0,0,0,1"), ("forge", "0,1,1,0") })
+        {
+            Piece.TryParse(at, out Piece p);
+            Stations.ServerPlace(v.entityId, b, p, null);
+        }
+        Host h = Stations.Of(v);
+        Assert.Equal(2, h.TopAt(0, 0, 0));
+        Assert.Equal(Host.StationTop, h.TopAt(0, 2, 1));
+        Assert.Equal(0, h.TopAt(0, 2, 0));
+        Assert.True(h.Carries(100));
+        Assert.False(h.Carries(101));
+        Assert.Equal("mwsStackFull", Decks.Why(h, 0, "cntWoodWritableCrate", 0, 0, 0, 2));
+        Assert.Equal("mwsDeckTaken", Decks.Why(h, 0, "cntWoodWritableCrate", 0, 0, 0, 1));
+        Assert.Equal("mwsStackOnCrates", Decks.Why(h, 0, "cntWoodWritableCrate", 2, 0, 0, 1));
+        Assert.Equal("mwsStackOnCrates", Decks.Why(h, 0, "cntWoodWritableCrate", 1, 1, 0, 2));
+        Assert.Equal("mwsStackOnCrates", Decks.Why(h, 0, "campfire", 0, 0, 0, 2));
+        Assert.Null(Decks.Why(h, 0, "campfire", 2, 0, 0));
+    }
+
+    [Fact]
+    public void ASpotBeforeTheDeckOnTheRayTakesTheAim()
+    {
+        EntityVehicle v = Play.Vehicle();
+        TestGame.Hold("forge");
+        Play.Stand(v, -1f, -4.5f);
+        TestGame.AimAt(v, new Vector3(-1.5f, 0.8f, -1f));
+        Assert.Equal(-1, Decks.AimDeck);
+        Assert.Equal(0, Decks.SpotSlot);
+        Assert.Equal(new Color(0f, 0.5f, 0f), Tint(v));
+        Play.Press();
+        Assert.Equal("forge", TestGame.Meta(v, "mws.slot0"));
+        Assert.Null(TestGame.Meta(v, "mws.slot100"));
     }
 }

@@ -107,10 +107,13 @@ public class MenuTests
         Assert.True(TestGame.Pick(v, "mws_install"));
         Assert.Equal("Press [E] to open Writable Wooden Crate (Flatbed)", v.GetActivationText());
         Assert.Equal("drive mws_use mws_remove mws_lock mws_code", Play.On(v));
+        Stations.Of(v).Get(1).Crate.Lock.Locked = true;
+        Assert.Equal("Press [E] to open Writable Wooden Crate (locked) (Flatbed)", v.GetActivationText());
+        Assert.Equal("drive mws_use mws_remove mws_unlock mws_code", Play.On(v));
 
         v.isLocked = true;
         v.Owner = Play.Other;
-        Assert.Equal("Locked\nPress [E] to open Writable Wooden Crate (Flatbed)", v.GetActivationText());
+        Assert.Equal("Locked\nPress [E] to open Writable Wooden Crate (locked) (Flatbed)", v.GetActivationText());
         Assert.Equal("drive", Play.On(v));
     }
 
@@ -215,5 +218,9 @@ public class MenuTests
         TestGame.Hold("farmPlotBlock");
         Assert.Equal("drive mws_yard", Play.On(v));
         Assert.Equal("mws_yard", Play.Radial(v));
+        Assert.True(TestGame.Pick(v, "mws_yard"));
+        TestGame.Hold("forge");
+        TestGame.AimAt(v, new Vector3(-1.1f, 1f, 2.2f));
+        Assert.Equal("drive mws_yard_take", Play.On(v));
     }
 }
