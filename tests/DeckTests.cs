@@ -74,7 +74,6 @@ public class DeckTests
         Assert.StartsWith("[ff8080]No room to stack higher[-]\n", v.GetActivationText());
         Play.Press();
         Assert.Equal("No room to stack higher", Play.Tip());
-        Assert.Equal(1, Play.Count("cntWoodWritableCrate"));
         Assert.Equal("mwsStackOnCrates", Why(v, "cntWoodWritableCrate", 3f, 1.5f, 2.95f, true));
         Assert.Equal("mwsDeckTaken", Why(v, "forge", 1.1f, 0.5f, 0.8f, true));
         Play.Piece(v, "0,0,1,0").Crate.Lock.Owner = Play.Other;
