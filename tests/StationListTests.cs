@@ -1,0 +1,126 @@
+// The station list (Alt+F while riding) and joined vehicles: a trailer of the test's own, with
+// three spots front to back, is joined to the flatbed by a RegisterJoined provider.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MobileWorkstations;
+using UnityEngine;
+using Xunit;
+
+public class StationListTests
+{
+    static readonly List<EntityVehicle> pack = new List<EntityVehicle>();
+    static IList<EntityVehicle> Pack(EntityVehicle _v) => pack;
+    static LocalPlayerUI UI => LocalPlayerUI.GetUIForPlayer(TestGame.Player);
+    static XUiC_MwsStationList List => XUiC_MwsStationList.Current;
+
+    // Joins the vehicles (none: each stands alone); the player rides the first.
+    static void Join(params EntityVehicle[] _vs)
+    {
+        Stations.RegisterJoined(Pack);
+        pack.Clear();
+        pack.AddRange(_vs);
+        TestGame.Player.AttachTo(_vs.Length > 0 ? _vs[0] : null);
+    }
+
+    static EntityVehicle Trailer()
+    {
+        string f = Path.Combine(Path.GetTempPath(), "mwsTrailer.xml");
+        File.WriteAllText(f, "<vehicles><vehicle name=\"vehicleMwsTrailer\"><property class=\"workstations\">"
+            + "<property name=\"slot0\" value=\"-0.9, 0.8, 2, 0\"/><property name=\"slot1\" value=\"0, 0.8, 0, 0\"/>"
+            + "<property name=\"slot2\" value=\"0.9, 0.8, -2, 0\"/></property></vehicle></vehicles>");
+        Vehicle.LoadXml(f);
+        Localization.Entries["vehicleMwsTrailer"] = "Trailer";
+        EntityVehicle t = TestGame.World.SpawnVehicle("vehicleMwsTrailer", TestGame.Player.position + new Vector3(0f, 0f, 30f), 0f, ItemClass.GetItem("vehicleMwsFlatbed"));
+        // Kept out of the list of vehicles with spots, which other tests read.
+        Vehicle.PropertyMap.Remove("vehicleMwsTrailer");
+        return t;
+    }
+
+    // Walks up to the spot at x, z of the vehicle and installs the block from its menu.
+    static Module Install(EntityVehicle _v, float _x, float _z, string _block)
+    {
+        TestGame.Player.SetPosition(_v.position + new Vector3(_x < 0 ? -2.5f : 2.5f, 0f, _z));
+        TestGame.Hold(_block);
+        TestGame.AimAt(_v, new Vector3(_x, 1.3f, _z));
+        Assert.True(TestGame.Pick(_v, "mws_install"), _block);
+        Host h = Stations.Of(_v);
+        return h.Modules.Last(m => m.Block == _block);
+    }
+
+    static EntityVehicle Flatbed()
+    {
+        EntityVehicle v = TestGame.NewVehicle();
+        Install(v, -0.9f, -2.2f, "forge");
+        Install(v, 0.9f, -2.2f, "workbench");
+        return v;
+    }
+
+    static void Keys(int _frames, params KeyCode[] _keys)
+    {
+        foreach (KeyCode k in _keys) Input.SetKey(k, true);
+        GameManager.RunFrames(1);
+        foreach (KeyCode k in _keys) Input.SetKey(k, false);
+        GameManager.RunFrames(_frames);
+    }
+
+    static void AltF(int _frames = 1) => Keys(_frames, KeyCode.LeftAlt, KeyCode.F);
+
+    static string[] Rows(string _binding) =>
+        List.Rows.Where(r => r.ViewComponent.IsVisible).Select(r => r.GetBinding(_binding)).ToArray();
+
+    static string Open() => string.Join(",", UI.windowManager.OpenWindows());
+
+    static void CloseAll()
+    {
+        foreach (string w in UI.windowManager.OpenWindows()) UI.windowManager.Close(w);
+    }
+
+    [Fact]
+    public void AltFListsTheJoinedVehiclesStationsWithPlaceAndStatus()
+    {
+        EntityVehicle v = Flatbed();
+        EntityVehicle t = Trailer();
+        Install(t, -0.9f, 2f, "chemistryStation");
+        StationTE fire = Install(t, 0f, 0f, "campfire").TE;
+        StationTE forge = Install(t, 0.9f, -2f, "forge").TE;
+        // The flatbed's forge crafts two forged iron on a log; the campfire only burns; the
+        // trailer's forge holds three made; a client's player Bob uses the workbench.
+        StationTE craft = Stations.Of(v).Get(0).TE;
+        craft.Fuel[0] = new ItemStack(ItemClass.GetItem("resourceWood"), 1);
+        craft.AddToQueue(CraftingManager.GetRecipe("resourceForgedIron"), 2);
+        fire.Fuel[0] = new ItemStack(ItemClass.GetItem("resourceWood"), 2);
+        fire.IsBurning = true;
+        forge.Output[0] = new ItemStack(ItemClass.GetItem("resourceForgedIron"), 3);
+        EntityPlayer bob = TestGame.World.SpawnRemotePlayer(v.position + Vector3.right * 3f, new PlatformUserIdentifierAbs("Bob1"), "Bob");
+        var bobs = new ClientInfo { entityId = bob.entityId };
+        ConnectionManager.Instance.Clients.List.Add(bobs);
+        ConnectionManager.Instance.Receive(NetPackageManager.Pack(new NetPackageMobileWorkstation().Setup(Net.OpOpen, v.entityId, 1, "", 0, null)), bobs);
+        Join(v, t);
+        GameManager.RunFrames(20);
+        AltF();
+        ConnectionManager.Instance.Clients.List.Remove(bobs);
+        Assert.Equal("mwsStationList", Open());
+        Assert.False(v.HeadlightOn);
+        Assert.Equal("Stations on the Flatbed", List.GetBinding("title"));
+        Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Rows("num"));
+        Assert.Equal(new[] { "Forge", "Workbench", "Chemistry Station", "Campfire", "Forge" }, Rows("name"));
+        Assert.Equal(new[] { "Flatbed · Left", "Flatbed · Right", "Trailer · Left, Front", "Trailer · Middle", "Trailer · Right, Back" }, Rows("where"));
+        Assert.Equal(new[] { "Crafting resourceForgedIron x2 · 0:19 · Fuel 0:29", "In use by Bob", "Idle", "Burning · Fuel 0:59", "3 ready" }, Rows("status"));
+        CloseAll();
+
+        // RiderKey steps through the carried stations of both vehicles and wraps round.
+        var opened = new List<StationTE>();
+        for (int i = 0; i < 6; i++)
+        {
+            Stations.RiderKey(TestGame.Player, true);
+            GameManager.RunFrames(3);
+            Stations.OpenStationWindow(UI, out StationTE te);
+            opened.Add(te);
+            CloseAll();
+        }
+        Assert.Equal(new[] { craft, null, Stations.Of(t).Get(0).TE, fire, forge, craft }, opened);
+        Assert.Contains("Someone is using it", TestGame.GM.Tooltips);
+        TestGame.Player.Detach();
+    }
+}
