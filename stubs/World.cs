@@ -91,6 +91,7 @@ public class World
         Primary.PlayerId = _id;
         GameManager.Instance.GetPersistentPlayerList().Add(_id, Primary.entityId, _name);
         Primary.Spawned = true;
+        Primary.gameObject.AddComponent<RenderDisplacedCube>();
         return Primary;
     }
 

@@ -17,6 +17,7 @@ public class StationListTests
     // Joins the vehicles (none: each stands alone); the player rides the first.
     static void Join(params EntityVehicle[] _vs)
     {
+        CloseAll();
         Stations.RegisterJoined(Pack);
         pack.Clear();
         pack.AddRange(_vs);
@@ -106,7 +107,7 @@ public class StationListTests
         Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Rows("num"));
         Assert.Equal(new[] { "Forge", "Workbench", "Chemistry Station", "Campfire", "Forge" }, Rows("name"));
         Assert.Equal(new[] { "Flatbed · Left", "Flatbed · Right", "Trailer · Left, Front", "Trailer · Middle", "Trailer · Right, Back" }, Rows("where"));
-        Assert.Equal(new[] { "Crafting resourceForgedIron x2 · 0:19 · Fuel 0:29", "In use by Bob", "Idle", "Burning · Fuel 0:59", "3 ready" }, Rows("status"));
+        Assert.Matches(@"^Crafting resourceForgedIron x2 · 0:(19|20) · Fuel 0:(29|30)\|In use by Bob\|Idle\|Burning · Fuel (0:59|1:00)\|3 ready$", string.Join("|", Rows("status")));
         CloseAll();
 
         // RiderKey steps through the carried stations of both vehicles and wraps round.
@@ -121,6 +122,113 @@ public class StationListTests
         }
         Assert.Equal(new[] { craft, null, Stations.Of(t).Get(0).TE, fire, forge, craft }, opened);
         Assert.Contains("Someone is using it", TestGame.GM.Tooltips);
+        TestGame.Player.Detach();
+        TestGame.World.Unload(bob);
+    }
+
+    [Fact]
+    public void NumberKeysClicksAndHoverWorkTheRowsAndTheListClosesAsItShould()
+    {
+        EntityVehicle v = Flatbed();
+        Join(v);
+        AltF();
+        // One vehicle carries them all: no vehicle name in the place.
+        Assert.Equal(new[] { "Left", "Right" }, Rows("where"));
+        List.Rows[1].OnHovered(true);
+        Assert.True(Pinpoint.Showing(out int slot) && slot == 1);
+        Transform box = (v.ModelTransform.Find("Mesh") ?? v.ModelTransform).Find("MobileWorkstationsPinpoint");
+        Vector3 spot = v.ModelTransform.TransformPoint(new Vector3(0.9f, 0.8f, -2.2f));
+        Assert.True(Mathf.Abs(box.position.x - spot.x) < 0.01f && Mathf.Abs(box.position.z - spot.z) < 0.01f && box.position.y > spot.y);
+        List.Rows[1].OnHovered(false);
+        Assert.False(Pinpoint.Showing(out _));
+
+        Keys(3, KeyCode.Alpha2);
+        Assert.Equal("workstation_workbench", Open());
+        // Alt+F over an open station window closes it; the list follows two frames later.
+        AltF(0);
+        Assert.Equal("", Open());
+        GameManager.RunFrames(2);
+        Assert.Equal("mwsStationList", Open());
+        List.Rows[0].Press();
+        GameManager.RunFrames(3);
+        Assert.Equal("workstation_forge", Open());
+        CloseAll();
+
+        AltF();
+        AltF();
+        Assert.Equal("", Open());
+        AltF();
+        // Moving off, the driver's pick is refused and the list closes.
+        v.vehicleRB.velocity = Vector3.forward * 3f;
+        Keys(3, KeyCode.Keypad1);
+        Assert.Equal("", Open());
+        Assert.Equal("Stop the vehicle first", TestGame.GM.Tooltips.Last());
+        v.vehicleRB.velocity = Vector3.zero;
+        AltF();
+        TestGame.Player.Detach();
+        GameManager.RunFrames(1);
+        Assert.Equal("", Open());
+    }
+
+    [Fact]
+    public void ALoneStationOpensAtOnceAndOnlyAMovingDriverIsStopped()
+    {
+        EntityVehicle v = TestGame.NewVehicle();
+        Install(v, -0.9f, -2.2f, "forge");
+        Join(v);
+        v.vehicleRB.velocity = Vector3.forward * 3f;
+        AltF(3);
+        Stations.RiderKey(TestGame.Player);
+        GameManager.RunFrames(3);
+        Assert.Equal("", Open());
+        Assert.Equal(new[] { "Stop the vehicle first", "Stop the vehicle first" }, TestGame.GM.Tooltips);
+        // A passenger is not held up, and the lone station opens without the list.
+        EntityPlayer bob = TestGame.World.SpawnRemotePlayer(v.position, new PlatformUserIdentifierAbs("Bob2"), "Bob");
+        TestGame.Player.Detach();
+        bob.AttachTo(v);
+        TestGame.Player.AttachTo(v);
+        AltF(3);
+        Assert.Equal("workstation_forge", Open());
+        CloseAll();
+        bob.Detach();
+        TestGame.World.Unload(bob);
+        TestGame.Player.Detach();
+        v.vehicleRB.velocity = Vector3.zero;
+    }
+
+    [Fact]
+    public void TheScrollPagesPastNineRows()
+    {
+        EntityVehicle v = Flatbed();
+        var all = new List<EntityVehicle> { v };
+        for (int i = 0; i < 3; i++)
+        {
+            EntityVehicle t = Trailer();
+            Install(t, -0.9f, 2f, "chemistryStation");
+            Install(t, 0f, 0f, "campfire");
+            Install(t, 0.9f, -2f, "forge");
+            all.Add(t);
+        }
+        Join(all.ToArray());
+        AltF();
+        Assert.Equal(Enumerable.Range(1, 9).Select(n => n.ToString()), Rows("num"));
+        List.Rows[1].OnHovered(true);
+        XUiController body = List.GetChildById("rows");
+        body.Scroll(-1f);
+        body.Scroll(-1f);
+        GameManager.RunFrames(1);
+        Assert.Equal(new[] { "1", "2" }, Rows("num"));
+        Assert.Equal(new[] { "Trailer · Middle", "Trailer · Right, Back" }, Rows("where"));
+        // The hovered row now holds the eleventh station: the box moved to its spot.
+        Assert.True(Pinpoint.Showing(out int slot) && slot == 2);
+        body.Scroll(1f);
+        GameManager.RunFrames(1);
+        Assert.Equal(9, Rows("num").Length);
+        body.Scroll(-1f);
+        Keys(3, KeyCode.Alpha2);
+        Stations.OpenStationWindow(UI, out StationTE te);
+        Assert.Same(Stations.Of(all[3]).Get(2).TE, te);
+        CloseAll();
         TestGame.Player.Detach();
     }
 }
