@@ -108,6 +108,7 @@ public class StationListTests
         Assert.Equal(new[] { "Forge", "Workbench", "Chemistry Station", "Campfire", "Forge" }, Rows("name"));
         Assert.Equal(new[] { "Flatbed · Left", "Flatbed · Right", "Trailer · Left, Front", "Trailer · Middle", "Trailer · Right, Back" }, Rows("where"));
         Assert.Matches(@"^Crafting resourceForgedIron x2 · 0:(19|20) · Fuel 0:(29|30)\|In use by Bob\|Idle\|Burning · Fuel (0:59|1:00)\|3 ready$", string.Join("|", Rows("status")));
+        Assert.Equal(new[] { "240,165,60,255", "240,165,60,255", "170,170,170,255" }, Rows("statuscolor").Take(3));
         CloseAll();
 
         // RiderKey steps through the carried stations of both vehicles and wraps round.
