@@ -90,7 +90,7 @@ public class MenuTests
         Play.Spot(v, 0);
         Assert.Equal(new[] { "drive", "take", "mws_use", "mws_install", "mws_remove", "mws_lock", "mws_unlock", "mws_code", "mws_yard", "mws_yard_take" },
             v.GetActivationCommands().Select(c => c.commandId));
-        Assert.Equal("Empty spot. Fits: Forge, Workbench, Chemistry Station, Campfire (Flatbed)", v.GetActivationText());
+        Assert.Equal("Empty spot. Fits: Forge, Workbench, Chemistry Station, Campfire, Combining Bench (Flatbed)", v.GetActivationText());
         TestGame.Hold("cementMixer");
         Assert.StartsWith("Cement Mixer is too big for this spot\nEmpty spot.", v.GetActivationText());
         TestGame.Hold("forge");
