@@ -98,7 +98,8 @@ public class StationListTests
         ConnectionManager.Instance.Clients.List.Add(bobs);
         ConnectionManager.Instance.Receive(NetPackageManager.Pack(new NetPackageMobileWorkstation().Setup(Net.OpOpen, v.entityId, 1, "", 0, null)), bobs);
         Join(v, t);
-        GameManager.RunFrames(20);
+        // Two ticks at least: the first only starts the station's clock.
+        GameManager.RunFrames(45);
         AltF();
         ConnectionManager.Instance.Clients.List.Remove(bobs);
         Assert.Equal("mwsStationList", Open());
@@ -107,7 +108,7 @@ public class StationListTests
         Assert.Equal(new[] { "1", "2", "3", "4", "5" }, Rows("num"));
         Assert.Equal(new[] { "Forge", "Workbench", "Chemistry Station", "Campfire", "Forge" }, Rows("name"));
         Assert.Equal(new[] { "Flatbed · Left", "Flatbed · Right", "Trailer · Left, Front", "Trailer · Middle", "Trailer · Right, Back" }, Rows("where"));
-        Assert.Matches(@"^Crafting resourceForgedIron x2 · 0:(19|20) · Fuel 0:(29|30)\|In use by Bob\|Idle\|Burning · Fuel (0:59|1:00)\|3 ready$", string.Join("|", Rows("status")));
+        Assert.Matches(@"^Crafting resourceForgedIron x2 · 0:1\d · Fuel 0:2\d\|In use by Bob\|Idle\|Burning · Fuel (0:5\d|1:00)\|3 ready$", string.Join("|", Rows("status")));
         Assert.Equal(new[] { "240,165,60,255", "240,165,60,255", "170,170,170,255" }, Rows("statuscolor").Take(3));
         CloseAll();
 

@@ -42,7 +42,8 @@ public static class TestGame
         Player.bag.SetSlots(new ItemStack[Player.bag.GetSlots().Length].Select(_ => new ItemStack()).ToArray());
         Player.inventory.SetSlots(new ItemStack[Player.inventory.GetSlots().Length].Select(_ => new ItemStack()).ToArray());
         GM.Tooltips.Clear();
-        GameManager.RunFrames(1);
+        // Past the place press's shared 0.6 s cooldown left by an earlier test.
+        GameManager.RunFrames(13);
         return v;
     }
 
