@@ -34,11 +34,39 @@ public class NetworkTests
     }
 
     [Fact]
+    public void CratesDecksAndBridgeWorkFromAClient()
+    {
+        var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Crates");
+        Assert.Contains("SCENARIO OK", client);
+        Assert.Contains("cntWoodWritableCrate taken off", server);
+        Assert.Contains("forge placed on", server);
+    }
+
+    [Fact]
+    public void YardActionsWorkFromAClient()
+    {
+        var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Yard");
+        Assert.Contains("SCENARIO OK", client);
+    }
+
+    [Fact]
     public void AStationIsUsedFromAClientAndCraftsOnTheServer()
     {
         var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Stations");
         Assert.Contains("SCENARIO OK", client);
         Assert.Contains("forge bolted onto", server);
+    }
+
+    [Fact]
+    public void APackageWhoseSizeIsPastTheReadLimitIsIgnored()
+    {
+        EntityVehicle v = TestGame.NewVehicle();
+        TestGame.AimAt(v, new Vector3(-0.9f, 1.3f, -2.2f));
+        byte[] b = NetPackageManager.Pack(NetPackageManager.GetPackage<NetPackageMobileWorkstation>().Setup(Net.OpInstall, v.entityId, 0, "forge", 0, null));
+        BitConverter.GetBytes(16777217).CopyTo(b, b.Length - 4);
+        NetPackageManager.Unpack(b, null).ProcessPackage(TestGame.World, TestGame.GM);
+        Assert.Contains("bytes (op 0, vehicle " + v.entityId + ") was too big and is ignored", Log.Lines.Last());
+        Assert.Null(TestGame.Meta(v, "mws.slot0"));
     }
 
     // ---- the two processes --------------------------------------------------------------
@@ -129,6 +157,8 @@ public class NetworkTests
 
     static bool Tip(string _key) => TestGame.GM.Tooltips.Contains(Localization.Get(_key, false));
 
+    static bool Has(string _item) => P.bag.HasItem(ItemClass.GetItem(_item)) || P.inventory.HasItem(ItemClass.GetItem(_item));
+
     static ItemStack Stack(string _item, int _count) => new ItemStack(ItemClass.GetItem(_item), _count);
 
     // Install, use (the server's contents, changes go back, closing releases it), a refusal, and
@@ -157,5 +187,92 @@ public class NetworkTests
         Until(() => UI.windowManager.IsWindowOpen("workstation_forge"), "the window again");
         Assert.Contains(m.TE.Output, s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "resourceForgedIron");
         UI.windowManager.Close("workstation_forge");
+    }
+
+    // A crate: its state, the loot window, lock, code, unlock, a quiet open from Bridge, taking it
+    // off; then a forge placed on the deck and taken from Bridge, each answered by the server.
+    static void Crates()
+    {
+        TestGame.Hold("cntWoodWritableCrate");
+        P.SetPosition(V.position + new Vector3(1.8f, 0f, -3.2f));
+        TestGame.AimAt(V, new Vector3(0.9f, 1.3f, -2.2f));
+        Pick("mws_install");
+        MobileWorkstations.Module m = MobileWorkstations.Stations.Of(V).Get(1);
+        Until(() => m.Crate != null && m.Crate.Lock.LocalPlayerIsOwner(), "the crate and its owner");
+        Pick("mws_use");
+        Until(() => UI.windowManager.IsWindowOpen(XUiC_LootWindowGroup.ID), "the loot window");
+        var loot = (XUiC_LootWindowGroup)UI.xui.FindWindowGroupByName(XUiC_LootWindowGroup.ID);
+        loot.te.UpdateSlot(0, Stack("resourceWood", 7));
+        UI.windowManager.Close(XUiC_LootWindowGroup.ID);
+        Pick("mws_lock");
+        Until(() => m.Crate.Lock.Locked, "locked");
+        Pick("mws_code");
+        Until(() => UI.windowManager.IsWindowOpen(XUiC_KeypadWindow.ID), "the keypad");
+        ((XUiC_KeypadWindow)UI.xui.FindWindowGroupByName(XUiC_KeypadWindow.ID)).Enter("1234");
+        Until(() => m.Crate.Lock.HasPassword(), "the code");
+        Pick("mws_unlock");
+        Until(() => !m.Crate.Lock.Locked, "unlocked");
+        bool? answer = null;
+        Assert.True(Bridge.OpenCrate(Bridge.Crate(V.entityId, 1), _b => answer = _b));
+        Until(() => answer == true, "the quiet open");
+        Bridge.CloseCrate(Bridge.Crate(V.entityId, 1));
+        Pick("mws_use");
+        Until(() => UI.windowManager.IsWindowOpen(XUiC_LootWindowGroup.ID) && loot.te.items[0].count == 7, "the crate's wood from the server");
+        loot.te.UpdateSlot(0, new ItemStack());
+        UI.windowManager.Close(XUiC_LootWindowGroup.ID);
+        TestGame.Player.inventory.SetItem(0, new ItemStack());
+        Pick("mws_remove");
+        Until(() => m.Crate == null && Has("cntWoodWritableCrate"), "the crate taken off");
+
+        TestGame.Hold("forge");
+        P.SetPosition(V.position + new Vector3(-4.5f, 0f, -0.5f));
+        TestGame.AimAt(V, new Vector3(-2.5f, 0.8f, -1f));
+        GameManager.RunFrames(13);
+        BlockToolSelection.Instance.ExecuteUseAction(P.inventory.holdingItemData, false, P.playerInput);
+        Until(() => MobileWorkstations.Stations.Of(V).Get(100).Block == "forge", "the forge on the deck");
+        answer = null;
+        Assert.True(Bridge.TakeStation(Bridge.Station(V.entityId, 100), _b => answer = _b));
+        Until(() => answer == true, "the take");
+        Bridge.ReleaseStation(Bridge.Station(V.entityId, 100));
+    }
+
+    static void AimYard(int _spot)
+    {
+        YardSpot s = YardSpec.For(V).Spots[_spot];
+        P.SetPosition(V.ModelTransform.TransformPoint(s.At + new Vector3(1f, -0.8f, 2.6f)));
+        TestGame.AimAt(V, s.At + new Vector3(0f, 0.3f, 0f));
+    }
+
+    // Each yard action goes to the server and its yard state comes back: plot, seed, pulling the
+    // seedling, solar bank taken back, bedroll, and the dew collector's window.
+    static void Yard()
+    {
+        YardModule[] m = MobileWorkstations.Yard.Of(V).M;
+        AimYard(0);
+        TestGame.Hold("farmPlotBlock");
+        Pick("mws_yard");
+        Until(() => m[0].Item == "farmPlotBlock", "the plot");
+        TestGame.Hold("plantedCorn1");
+        Pick("mws_yard");
+        Until(() => m[0].Crop != "", "the seed");
+        Pick("mws_yard_take");
+        Until(() => m[0].Crop == "", "the seedling pulled");
+        AimYard(1);
+        TestGame.Hold("solarbank");
+        Pick("mws_yard");
+        Until(() => m[1].Item == "solarbank", "the solar bank");
+        Pick("mws_yard_take");
+        Until(() => m[1].Item == "" && Has("solarbank"), "the solar bank given back");
+        AimYard(2);
+        TestGame.Hold("bedroll");
+        Pick("mws_yard");
+        Until(() => m[2].Item == "bedroll", "the bedroll");
+        AimYard(3);
+        TestGame.Hold("cntDewCollector");
+        Pick("mws_yard");
+        Until(() => m[3].Item == "cntDewCollector", "the dew collector");
+        Pick("mws_yard");
+        Until(() => UI.windowManager.IsWindowOpen(XUiC_DewCollectorWindowGroup.ID), "the dew window");
+        UI.windowManager.Close(XUiC_DewCollectorWindowGroup.ID);
     }
 }
