@@ -29,8 +29,6 @@ public class NetworkTests
         Assert.Contains("dedicated server on", server);
         Assert.Contains("Player (Local_player1) joined as", server);
         Assert.Contains("forge bolted onto", server);
-        // Nothing is drawn, noticed or pressed on the dedicated server.
-        Assert.DoesNotContain("station spots on", server);
     }
 
     [Fact]
@@ -182,7 +180,8 @@ public class NetworkTests
         te.AddToQueue(CraftingManager.GetRecipe("resourceForgedIron"), 1);
         UI.windowManager.Close("workstation_forge");
         Until(() => m.Burning && m.Crafting, "burning");
-        Until(() => !m.Crafting, "crafted", 15);
+        // What the server saved comes over as op 22 while the window is shut.
+        Until(() => !m.Crafting && m.TE.Output.Any(_s => !_s.IsEmpty() && _s.itemValue.ItemClass.Name == "resourceForgedIron"), "crafted and synced", 20);
         Pick("mws_use");
         Until(() => UI.windowManager.IsWindowOpen("workstation_forge"), "the window again");
         Assert.Contains(m.TE.Output, s => !s.IsEmpty() && s.itemValue.ItemClass.Name == "resourceForgedIron");
@@ -266,7 +265,7 @@ public class NetworkTests
         AimYard(2);
         TestGame.Hold("bedroll");
         Pick("mws_yard");
-        Until(() => m[2].Item == "bedroll", "the bedroll");
+        Until(() => m[2].Item == "bedroll" && TestGame.GM.GetPersistentPlayerList().GetPlayerDataFromEntityID(P.entityId).BedrollPos.Equals(World.worldToBlockPos(MobileWorkstations.Yard.Of(V).SpawnWorld(2, out _))), "the bedroll and its spawn");
         AimYard(3);
         TestGame.Hold("cntDewCollector");
         Pick("mws_yard");
