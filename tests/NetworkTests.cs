@@ -243,7 +243,7 @@ public class NetworkTests
     }
 
     // Each yard action goes to the server and its yard state comes back: plot, seed, pulling the
-    // seedling, solar bank taken back, bedroll, and the dew collector's window.
+    // seedling, a solar cell and the bank taken back, bedroll, and the dew collector's window.
     static void Yard()
     {
         YardModule[] m = MobileWorkstations.Yard.Of(V).M;
@@ -260,6 +260,11 @@ public class NetworkTests
         TestGame.Hold("solarbank");
         Pick("mws_yard");
         Until(() => m[1].Item == "solarbank", "the solar bank");
+        TestGame.Hold("solarCell");
+        Pick("mws_yard");
+        Until(() => m[1].Cells.Count == 1, "the cell");
+        Pick("mws_yard_take");
+        Until(() => m[1].Cells.Count == 0 && Has("solarCell"), "the cell given back");
         Pick("mws_yard_take");
         Until(() => m[1].Item == "" && Has("solarbank"), "the solar bank given back");
         AimYard(2);
