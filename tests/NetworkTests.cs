@@ -35,7 +35,7 @@ public class NetworkTests
     public void CratesDecksAndBridgeWorkFromAClient()
     {
         var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Crates");
-        Assert.Contains("SCENARIO OK", client);
+        Assert.True(client.Contains("SCENARIO OK"), client);
         Assert.Contains("cntWoodWritableCrate taken off", server);
         Assert.Contains("forge placed on", server);
     }
@@ -43,15 +43,15 @@ public class NetworkTests
     [Fact]
     public void YardActionsWorkFromAClient()
     {
-        var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Yard");
-        Assert.Contains("SCENARIO OK", client);
+        var (_, client) = Play(typeof(NetworkTests).Assembly.Location, "Yard");
+        Assert.True(client.Contains("SCENARIO OK"), client);
     }
 
     [Fact]
     public void AStationIsUsedFromAClientAndCraftsOnTheServer()
     {
         var (server, client) = Play(typeof(NetworkTests).Assembly.Location, "Stations");
-        Assert.Contains("SCENARIO OK", client);
+        Assert.True(client.Contains("SCENARIO OK"), client);
         Assert.Contains("forge bolted onto", server);
     }
 
