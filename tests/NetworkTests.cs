@@ -120,7 +120,7 @@ public class NetworkTests
         TestGame.GM = GameManager.StartGame(Path.Combine(Here, "GameConfig"));
         Vehicle.LoadXml(Path.Combine(Here, "vehicles.xml"));
         Mod.Load(Here);
-        ConnectionManager.Instance.Connect(int.Parse(_args[0]), Platform.PlatformManager.InternalLocalUserIdentifier, "Client", new Vector3(8.2f, 0f, 7f));
+        ConnectionManager.Instance.Connect(int.Parse(_args[0]), Platform.PlatformManager.InternalLocalUserIdentifier, "Client", new Vector3(40f, 0f, 40f));
         try
         {
             Until(() => TestGame.World.GetPrimaryPlayer() != null, "joined");
@@ -163,6 +163,8 @@ public class NetworkTests
     // the server crafting meanwhile with its flags and station syncs redrawn here.
     static void Stations()
     {
+        // Joined far off: the server's copy of the player walks over with this one.
+        P.SetPosition(new Vector3(8.2f, 0f, 7f));
         TestGame.Hold("forge");
         P.SetPosition(new Vector3(8.2f, 0f, 7f));
         TestGame.AimAt(V, new Vector3(-0.9f, 1.3f, -2.2f));
