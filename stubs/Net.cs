@@ -1,6 +1,8 @@
 // Stand-in for the host game's network (not the real one): the connection manager as single-player
 // host, dedicated server or client, packages written and read through their own write/read, kept
-// with their sender and processed on the receiving side's frame.
+// with their sender and processed on the receiving side's frame. Server and client are two
+// processes over 127.0.0.1; the host-side packages below join a player, follow its place and give
+// the client the server's vehicles.
 using System;
 using System.Collections.Generic;
 using System.IO;
