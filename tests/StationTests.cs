@@ -37,7 +37,9 @@ public class StationTests
         Assert.Same(h.Get(0).TE, te);
         Fill(te);
         ui.windowManager.Close("workstation_forge");
-        GameManager.RunFrames(300);
+        GameManager.RunFrames(60);
+        Assert.True(te.IsBurning && te.IsCrafting);
+        GameManager.RunFrames(240);
         Assert.NotEqual(before, TestGame.Meta(v, "mws.slot0.te"));
         Assert.Equal(1, te.Output.Where(s => !s.IsEmpty() && s.itemValue.ItemClass.GetItemName() == "resourceForgedIron").Sum(s => s.count));
         // The same vehicle item on a new vehicle gives the same station back.
@@ -47,18 +49,6 @@ public class StationTests
         StationTE back = Stations.Of(again).Get(0).TE;
         Assert.Equal(1, back.Output.Where(s => !s.IsEmpty()).Sum(s => s.count));
         Assert.Equal(te.Fuel.Sum(s => s.count), back.Fuel.Sum(s => s.count));
-    }
-
-    [Fact]
-    public void ATickBurnsFuelAndCrafts()
-    {
-        Host h = Forge(out EntityVehicle v);
-        StationTE te = Fill(h.Get(0).TE);
-        GameManager.RunFrames(60);
-        Assert.True(te.IsBurning);
-        Assert.True(te.IsCrafting);
-        GameManager.RunFrames(200);
-        Assert.Contains(te.Output, s => !s.IsEmpty() && s.itemValue.ItemClass.GetItemName() == "resourceForgedIron");
     }
 
     [Fact]
