@@ -258,6 +258,11 @@ public class NetworkTests
         Until(() => m[0].Crop != "", "the seed");
         Pick("mws_yard_take");
         Until(() => m[0].Crop == "", "the seedling pulled");
+        TestGame.Hold("plantedMushroom1");
+        Pick("mws_yard");
+        Until(() => m[0].Crop != "" && MobileWorkstations.Yard.Of(V).Action(P, 0, out _) == "harvest", "the crop grown", 15);
+        Pick("mws_yard");
+        Until(() => Has("foodCropMushrooms"), "the harvest");
         AimYard(1);
         TestGame.Hold("solarbank");
         Pick("mws_yard");
