@@ -34,7 +34,6 @@ public class BlockShape
 {
     public enum MeshPurpose
     {
-        World,
         Preview
     }
 }

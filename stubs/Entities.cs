@@ -45,9 +45,7 @@ public class EntityBuffs
     public enum BuffStatus
     {
         Added,
-        FailedInvalidName,
-        FailedImmune,
-        FailedFriendlyFire
+        FailedInvalidName
     }
 
     public readonly List<string> ActiveBuffs = new List<string>();
@@ -136,7 +134,6 @@ public class Entity : MonoBehaviour
 
 public class EntityAlive : Entity
 {
-    public EntityBuffs Buffs = new EntityBuffs();
     public MinEventParams MinEventContext = new MinEventParams();
     public readonly List<MinEventTypes> FiredEvents = new List<MinEventTypes>();
 
@@ -257,8 +254,7 @@ public class VehiclePart
     public enum Event
     {
         FuelRemove,
-        FuelAdd,
-        Broken
+        FuelAdd
     }
 
     public Vehicle vehicle;
@@ -343,7 +339,6 @@ public class EntityVehicle : EntityAlive
     public Transform ModelTransform;
     public bool isLocked;
     public PlatformUserIdentifierAbs Owner;
-    public string Password = "";
     public readonly List<PlatformUserIdentifierAbs> AllowedUsers = new List<PlatformUserIdentifierAbs>();
     public bool HeadlightOn;
     public bool Collected;

@@ -252,7 +252,6 @@ public static class GameUtils
 public enum EnumAIDirectorChunkEvent
 {
     Sound,
-    Torch,
     Campfire,
     Forge
 }
@@ -306,9 +305,7 @@ public class ParticleEffect
 
 public enum EnumPersistentPlayerDataReason
 {
-    New,
-    Login,
-    Disconnected
+    New
 }
 
 public class PlayerName

@@ -88,8 +88,6 @@ public class TypedMetadataValue
 
     public TypedMetadataValue(object _value) { Value = _value; }
 
-    public object GetValue() { return Value; }
-
     public override string ToString() { return Value?.ToString() ?? ""; }
 }
 
@@ -302,13 +300,7 @@ public class Inventory : ItemSlots
 
     public Inventory() : base(10) { }
 
-    public ItemStack holdingItemStack => slots[holdingItemIdx];
-
     public ItemValue holdingItemItemValue => slots[holdingItemIdx].itemValue;
-
-    public ItemClass holdingItem => slots[holdingItemIdx].itemValue.ItemClass;
-
-    public int holdingCount => slots[holdingItemIdx].count;
 
     public ItemInventoryData holdingItemData => new ItemInventoryData(this, holdingItemIdx);
 
@@ -381,8 +373,6 @@ public class DynamicProperties
 
     public float GetFloat(string _name) { return StringParsers.ParseFloat(GetString(_name)); }
 
-    public bool GetBool(string _name) { return bool.TryParse(GetString(_name), out bool v) && v; }
-
     public void ParseString(string _name, ref string _value)
     {
         if (Values.TryGetValue(_name, out var v)) _value = v;
@@ -437,7 +427,6 @@ public struct FastTags<T>
 
 public enum PassiveEffects
 {
-    None,
     HarvestCount
 }
 
@@ -468,7 +457,6 @@ public struct Vector3i : IEquatable<Vector3i>
     public Vector3 ToVector3() { return new Vector3(x, y, z); }
 
     public static Vector3i operator +(Vector3i _a, Vector3i _b) { return new Vector3i(_a.x + _b.x, _a.y + _b.y, _a.z + _b.z); }
-    public static Vector3i operator -(Vector3i _a, Vector3i _b) { return new Vector3i(_a.x - _b.x, _a.y - _b.y, _a.z - _b.z); }
     public static bool operator ==(Vector3i _a, Vector3i _b) { return _a.Equals(_b); }
     public static bool operator !=(Vector3i _a, Vector3i _b) { return !_a.Equals(_b); }
 
@@ -614,8 +602,6 @@ public static class CraftingManager
     static readonly List<Recipe> recipes = new List<Recipe>();
 
     public static Recipe GetRecipe(string _name) { return recipes.Find(r => r.itemName == _name); }
-
-    public static List<Recipe> GetRecipes(string _craftArea) { return recipes.FindAll(r => r.craftingArea == (_craftArea ?? "")); }
 
     public static WorkstationData GetWorkstationData(string _blockName)
     {

@@ -136,8 +136,6 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
         return Clients.Count;
     }
 
-    public bool IsClient => !IsServer;
-
     // Host side, dedicated server: takes clients on 127.0.0.1:_port. A client is known once its
     // login is processed on a frame.
     public void Listen(int _port)

@@ -35,15 +35,7 @@ public interface ITileEntityChangedListener
 
 public interface ILockable
 {
-    bool IsLocked();
-    void SetLocked(bool _isLocked);
-    PlatformUserIdentifierAbs GetOwner();
-    void SetOwner(PlatformUserIdentifierAbs _userIdentifier);
-    bool IsUserAllowed(PlatformUserIdentifierAbs _userIdentifier);
-    List<PlatformUserIdentifierAbs> GetUsers();
     bool LocalPlayerIsOwner();
-    bool HasPassword();
-    string GetPasswordHash();
     bool SetPasswordHash(string _password, PlatformUserIdentifierAbs _userIdentifier);
     bool CheckPasswordHash(string _password, PlatformUserIdentifierAbs _userIdentifier);
 }
@@ -313,8 +305,6 @@ public abstract class TEFeatureAbs
 
     public void SetModified() { Parent?.setModified(); }
 
-    public virtual void UpdateTick(World _world) { }
-
     public abstract void Read(PooledBinaryReader _br, TileEntity.StreamModeRead _mode);
 
     public abstract void Write(PooledBinaryWriter _bw, TileEntity.StreamModeWrite _mode);
@@ -342,11 +332,6 @@ public class TileEntityComposite : TileEntity
     {
         foreach (TEFeatureAbs f in Features) if (f is T t) return t;
         return null;
-    }
-
-    public override void UpdateTick(World world)
-    {
-        foreach (TEFeatureAbs f in Features) f.UpdateTick(world);
     }
 
     public override void read(PooledBinaryReader _br, StreamModeRead _eStreamMode)
@@ -407,20 +392,6 @@ public class TEFeatureCombine : TEFeatureAbs
         _props.ParseString("OpenSound", ref openSound);
         _props.ParseString("CloseSound", ref closeSound);
         _props.ParseString("CombineCompleteSound", ref combineCompleteSound);
-    }
-
-    public bool Combine()
-    {
-        ItemStack a = items[0], b = items[1];
-        if (a.IsEmpty() || b.IsEmpty() || a.itemValue.type != b.itemValue.type || !items[2].IsEmpty()) return false;
-        ItemValue iv = a.itemValue.Clone();
-        iv.Quality = (ushort)(Math.Max(a.itemValue.Quality, b.itemValue.Quality) + (iv.Quality > 0 || b.itemValue.Quality > 0 ? 1 : 0));
-        items[2] = new ItemStack(iv, a.itemValue.Quality > 0 ? 1 : a.count + b.count);
-        items[0] = new ItemStack();
-        items[1] = new ItemStack();
-        HandlePlayComplete();
-        SetModified();
-        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

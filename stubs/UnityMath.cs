@@ -39,10 +39,7 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 _a, Vector3 _b) { return new Vector3(_a.x - _b.x, _a.y - _b.y, _a.z - _b.z); }
         public static Vector3 operator -(Vector3 _a) { return new Vector3(-_a.x, -_a.y, -_a.z); }
         public static Vector3 operator *(Vector3 _a, float _d) { return new Vector3(_a.x * _d, _a.y * _d, _a.z * _d); }
-        public static Vector3 operator *(float _d, Vector3 _a) { return _a * _d; }
         public static Vector3 operator /(Vector3 _a, float _d) { return new Vector3(_a.x / _d, _a.y / _d, _a.z / _d); }
-        public static bool operator ==(Vector3 _a, Vector3 _b) { return (_a - _b).sqrMagnitude < 1e-10f; }
-        public static bool operator !=(Vector3 _a, Vector3 _b) { return !(_a == _b); }
         public override bool Equals(object _o) { return _o is Vector3 v && x == v.x && y == v.y && z == v.z; }
         public override int GetHashCode() { return HashCode.Combine(x, y, z); }
         public override string ToString() { return "(" + x.ToString("F2") + ", " + y.ToString("F2") + ", " + z.ToString("F2") + ")"; }
@@ -162,7 +159,6 @@ namespace UnityEngine
 
         public Vector3 origin => o;
         public Vector3 direction => d;
-        public Vector3 GetPoint(float _distance) { return o + d * _distance; }
         public override string ToString() { return "Origin: " + o + ", Dir: " + d; }
     }
 
@@ -172,7 +168,6 @@ namespace UnityEngine
         public const float Rad2Deg = 180f / MathF.PI;
 
         public static float Abs(float _f) { return Math.Abs(_f); }
-        public static int Abs(int _i) { return Math.Abs(_i); }
         public static float Min(float _a, float _b) { return _a < _b ? _a : _b; }
         public static int Min(int _a, int _b) { return _a < _b ? _a : _b; }
         public static float Max(float _a, float _b) { return _a > _b ? _a : _b; }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5 }
 }
 
@@ -148,7 +148,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string _name)
         {
             name = _name;
@@ -273,7 +272,6 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => uUp != null ? Vector3.Scale(uUp.lossyScale, localScale) : localScale;
-        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
 
@@ -292,10 +290,7 @@ namespace UnityEngine
 
         static float Div(float _a, float _b) { return _b != 0f ? _a / _b : 0f; }
 
-        public Vector3 TransformDirection(Vector3 _d) { return rotation * _d; }
         public Vector3 InverseTransformDirection(Vector3 _d) { return Quaternion.Inverse(rotation) * _d; }
-
-        public void SetParent(Transform _parent) { SetParent(_parent, true); }
 
         public void SetParent(Transform _parent, bool _worldPositionStays)
         {
@@ -363,12 +358,9 @@ namespace UnityEngine
         public void SetFloat(string _name, float _value) { props[Shader.PropertyToID(_name)] = _value; }
         public void SetColor(string _name, Color _value) { props[Shader.PropertyToID(_name)] = _value; }
         public void SetTexture(string _name, Texture _value) { props[Shader.PropertyToID(_name)] = _value; }
-        public int GetInt(string _name) { return props.TryGetValue(Shader.PropertyToID(_name), out object v) && v is int i ? i : 0; }
-        public float GetFloat(string _name) { return props.TryGetValue(Shader.PropertyToID(_name), out object v) && v is float f ? f : 0f; }
         public Color GetColor(string _name) { return props.TryGetValue(Shader.PropertyToID(_name), out object v) && v is Color c ? c : Color.white; }
         public Texture GetTexture(int _id) { return props.TryGetValue(_id, out object v) ? v as Texture : null; }
         public void EnableKeyword(string _keyword) { keywords.Add(_keyword); }
-        public bool IsKeywordEnabled(string _keyword) { return keywords.Contains(_keyword); }
     }
 
     public class Shader : Object
@@ -461,7 +453,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true;
     }
 
     public class BoxCollider : Collider

@@ -96,9 +96,9 @@ public class World
     }
 
     // Host side: another player, as the server knows a client's player.
-    public EntityPlayer SpawnRemotePlayer(Vector3 _pos, PlatformUserIdentifierAbs _id, string _name, int _entityId = -1)
+    public EntityPlayer SpawnRemotePlayer(Vector3 _pos, PlatformUserIdentifierAbs _id, string _name)
     {
-        EntityPlayer p = Spawn<EntityPlayer>(_name, _pos, 0f, _entityId);
+        EntityPlayer p = Spawn<EntityPlayer>(_name, _pos, 0f, -1);
         p.PlayerId = _id;
         GameManager.Instance.GetPersistentPlayerList().Add(_id, p.entityId, _name);
         p.Spawned = true;
@@ -132,5 +132,4 @@ public class WorldRayHitInfo
 public class HitInfoDetails
 {
     public Vector3 pos;
-    public Vector3i blockPos;
 }

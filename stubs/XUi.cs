@@ -110,7 +110,7 @@ public class XUiController
     }
 
     // Host side: a press on this controller's view runs the nearest [XuiBindEvent("OnPress")] handlers.
-    public bool Press(int _mouseButton = 0)
+    public bool Press()
     {
         for (var _c = this; _c != null; _c = _c.Parent)
         {
@@ -118,7 +118,7 @@ public class XUiController
             foreach (var (_m, _a) in Marked(_c.GetType()))
                 if (_a is XuiBindEventAttribute _e && _e.EventName == "OnPress")
                 {
-                    _m.Invoke(_c, new object[] { _c, _mouseButton });
+                    _m.Invoke(_c, new object[] { _c, 0 });
                     _done = true;
                 }
             if (_done)
@@ -177,8 +177,6 @@ public class XUiView
     {
         return Values.TryGetValue(_attribute, out var _v) ? _v : Raw.TryGetValue(_attribute, out _v) ? _v : null;
     }
-
-    public string Text => Get("text") ?? "";
 
     public bool IsVisible
     {

@@ -77,12 +77,12 @@ public class GUIWindowManager
         return TryGetWindow(_name, out var _w) ? _w : null;
     }
 
-    // A modal window closes the other modal windows first, unless told not to.
-    public void Open(string _name, bool _bModal, bool _bIsNotEscClosable = false, bool _bCloseAllOpenWindows = true)
+    // A modal window closes the other modal windows first.
+    public void Open(string _name, bool _bModal)
     {
         if (!TryGetWindow(_name, out var _w) || open.Contains(_w))
             return;
-        if (_bModal && _bCloseAllOpenWindows)
+        if (_bModal)
             foreach (var _o in open.ToArray())
                 if (_o.isModal)
                     Close(_o.Id);
