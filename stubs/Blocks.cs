@@ -17,9 +17,8 @@ public struct BlockValue
     public static readonly BlockValue Air = new BlockValue();
 
     public int type;
-    public byte rotation;
 
-    public BlockValue(int _type) { type = _type; rotation = 0; }
+    public BlockValue(int _type) { type = _type; }
 
     public bool isair => type == 0;
 
@@ -115,9 +114,7 @@ public class Block
     public BlockValue RotateHoldingBlock(ItemInventoryData _data, bool _increaseRotation)
     {
         _data.rotation = (_data.rotation + (_increaseRotation ? 1 : 3)) % 4;
-        BlockValue bv = ToBlockValue();
-        bv.rotation = (byte)_data.rotation;
-        return bv;
+        return ToBlockValue();
     }
 
     public static Block GetBlockByName(string _name, bool _caseInsensitive = false)

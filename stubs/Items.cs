@@ -538,7 +538,6 @@ public class Recipe
 {
     public string itemName;
     public int count = 1;
-    public string craftingArea = "";
     public float craftingTime = 1f;
     public List<ItemStack> ingredients = new List<ItemStack>();
 
@@ -618,7 +617,6 @@ public static class CraftingManager
             {
                 itemName = (string)e.Attribute("name"),
                 count = (int?)e.Attribute("count") ?? 1,
-                craftingArea = (string)e.Attribute("craft_area") ?? "",
                 craftingTime = StringParsers.ParseFloat((string)e.Attribute("craft_time") ?? "1")
             };
             foreach (XElement i in e.Elements("ingredient"))

@@ -295,12 +295,10 @@ public class TileEntityCompositeData
 public abstract class TEFeatureAbs
 {
     public TileEntityComposite Parent;
-    public DynamicProperties Properties;
 
     public virtual void Init(TileEntityComposite _parent, DynamicProperties _props)
     {
         Parent = _parent;
-        Properties = _props;
     }
 
     public void SetModified() { Parent?.setModified(); }
@@ -313,11 +311,9 @@ public abstract class TEFeatureAbs
 public class TileEntityComposite : TileEntity
 {
     public readonly List<TEFeatureAbs> Features = new List<TEFeatureAbs>();
-    public readonly BlockValue TeBlock;
 
     public TileEntityComposite(Chunk _chunk, BlockValue _bv) : base(_chunk)
     {
-        TeBlock = _bv;
         TileEntityCompositeData data = (_bv.Block as BlockCompositeTileEntity)?.CompositeData;
         if (data == null) return;
         foreach (var f in data.Features)

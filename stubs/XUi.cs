@@ -157,7 +157,6 @@ public class XUiController
 
 public class XUiView
 {
-    public string Type;
     public string ID;
     public XUiController Controller;
     public bool Enabled = true;
@@ -244,7 +243,7 @@ public class XUi
             };
         if (_root == null)
             return null;
-        Attach(_root, null, "window_group", _name);
+        Attach(_root, null, _name);
         if (_e != null)
             foreach (var _w in _e.Elements("window"))
                 if (windows.TryGetValue((string)_w.Attribute("name") ?? "", out var _def))
@@ -253,18 +252,18 @@ public class XUi
         return new XUiWindowGroup(_name, _root);
     }
 
-    void Attach(XUiController _c, XUiController _parent, string _type, string _id)
+    void Attach(XUiController _c, XUiController _parent, string _id)
     {
         _c.xui = this;
         _c.Parent = _parent;
         _parent?.Children.Add(_c);
-        _c.ViewComponent = new XUiView { Type = _type, ID = _id, Controller = _c };
+        _c.ViewComponent = new XUiView { ID = _id, Controller = _c };
     }
 
     void Add(XElement _e, XUiController _parent)
     {
         var _c = Create((string)_e.Attribute("controller"));
-        Attach(_c, _parent, _e.Name.LocalName, (string)_e.Attribute("id") ?? (_e.Name.LocalName == "window" ? (string)_e.Attribute("name") : null));
+        Attach(_c, _parent, (string)_e.Attribute("id") ?? (_e.Name.LocalName == "window" ? (string)_e.Attribute("name") : null));
         foreach (var _a in _e.Attributes())
             if (_a.Name.LocalName != "controller")
                 _c.ViewComponent.Raw[_a.Name.LocalName] = _a.Value;

@@ -22,7 +22,6 @@ public class XUiC_Radial : XUiController
     public class RadialContextEntity : RadialContextAbs
     {
         public Entity EntityFocused;
-        public EntityAlive EntityFocusing;
         public EntityActivationCommand[] Commands;
     }
 
@@ -36,7 +35,7 @@ public class XUiC_Radial : XUiController
     public void SetCurrentEntityData(Entity _entity, EntityAlive _entityFocusing)
     {
         var _cmds = _entity.GetActivationCommands();
-        context = new RadialContextEntity { EntityFocused = _entity, EntityFocusing = _entityFocusing, Commands = _cmds };
+        context = new RadialContextEntity { EntityFocused = _entity, Commands = _cmds };
         menuItem = new XUiC_RadialEntry[_cmds.Length];
         menuItemState = new bool[_cmds.Length];
         for (var _i = 0; _i < _cmds.Length; _i++)
@@ -101,13 +100,11 @@ public class XUiC_LootWindowGroup : XUiController
 {
     public const string ID = "looting";
     public TEFeatureStorage te;
-    public string lootContainerName;
 
     // Shows the storage in the loot window and opens it.
     public void OpenLooting(string _title, TEFeatureStorage _te, bool _ignoreTouched)
     {
         te = _te;
-        lootContainerName = _title;
         xui.playerUI.windowManager.Open(ID, true);
     }
 
