@@ -607,7 +607,7 @@ public static class CraftingManager
         return (Block.GetBlockByName(_blockName) as BlockWorkstation)?.WorkstationData;
     }
 
-    // Host side: <recipes><recipe name="out" count="1" craft_area="forge" craft_time="10">
+    // Host side: <recipes><recipe name="out" count="1" craft_time="10">
     // <ingredient name="x" count="2"/></recipe></recipes>.
     public static void LoadXml(string _path)
     {
