@@ -504,21 +504,13 @@ public class NetPackageVehicleDataSync : NetPackage
     {
         base.write(_writer);
         _writer.Write(vehicleEntityId);
-        _writer.Write(items.Length);
-        foreach (ItemStack s in items)
-        {
-            s.Write(_writer);
-        }
+        ItemStack.WriteArray(_writer, items);
     }
 
     public override void read(PooledBinaryReader _reader)
     {
         vehicleEntityId = _reader.ReadInt32();
-        items = new ItemStack[_reader.ReadInt32()];
-        for (int i = 0; i < items.Length; i++)
-        {
-            items[i] = new ItemStack().Read(_reader);
-        }
+        items = ItemStack.ReadArray(_reader);
     }
 
     public override int GetLength()
