@@ -30,7 +30,7 @@ public class DeckTests
         Play.Press();
         Assert.Equal("0,0,0,0", TestGame.Meta(v, "mws.slot100.at"));
         Assert.Equal("0,0,0,0,1", TestGame.Meta(v, "mws.slot101.at"));
-        Assert.Equal(1, Play.Count("cntWoodWritableCrate"));
+        Assert.Equal(1, TestGame.Count("cntWoodWritableCrate"));
 
         // A new item starts straight; one turn turns the ghost and the footprint.
         TestGame.Hold("forge");
@@ -43,7 +43,7 @@ public class DeckTests
         Play.Press();
         Assert.Equal("forge", TestGame.Meta(v, "mws.slot102"));
         Assert.Equal("0,2,0,1", TestGame.Meta(v, "mws.slot102.at"));
-        Assert.Equal(0, Play.Count("forge"));
+        Assert.Equal(0, TestGame.Count("forge"));
     }
 
     private static string Why(EntityVehicle _v, string _held, float _fx, float _fz, float _y = 0.8f, bool _right = false)
@@ -67,7 +67,7 @@ public class DeckTests
         TestGame.Hold("forge");
         Play.Deck(v, 2.1f, 1.5f, 0.8f, true);
         Play.Press();
-        Assert.Equal(0, Play.Count("forge"));
+        Assert.Equal(0, TestGame.Count("forge"));
 
         Assert.Equal("mwsStackFull", Why(v, "cntWoodWritableCrate", 0f, 0.5f, 2.3f));
         Assert.Equal(new Color(0.5f, 0f, 0f), Tint(v));
@@ -88,7 +88,7 @@ public class DeckTests
         Assert.Null(Why(v, "cntWoodWritableCrate", 0.5f, 0.5f));
         Play.Press();
         Assert.Equal("The deck is full", Play.Tip());
-        Assert.Equal(1, Play.Count("cntWoodWritableCrate"));
+        Assert.Equal(1, TestGame.Count("cntWoodWritableCrate"));
     }
 
     [Fact]
@@ -110,7 +110,7 @@ public class DeckTests
             Assert.Equal("mwsDeckEdge", Why(v, "forge", 1f, 0.5f));
             Play.Press();
             Assert.Equal("It does not fit on the deck", Play.Tip());
-            Assert.Equal(1, Play.Count("forge"));
+            Assert.Equal(1, TestGame.Count("forge"));
         }
         finally { Vehicle.PropertyMap.Remove("vehicleMwsLowbed"); }
     }

@@ -53,7 +53,6 @@ public static class Play
         return t;
     }
 
-    public static int Count(string _item) => P.bag.GetItemCount(ItemClass.GetItem(_item)) + P.inventory.GetItemCount(ItemClass.GetItem(_item));
 
     public static string On(EntityVehicle _v)
     {
@@ -124,7 +123,7 @@ public class MenuTests
         TestGame.Hold("forge");
         Play.Spot(v, 0);
         Play.Press();
-        Assert.Equal(0, Play.Count("forge"));
+        Assert.Equal(0, TestGame.Count("forge"));
         Assert.Equal("forge", TestGame.Meta(v, "mws.slot0"));
         Assert.NotEmpty(TestGame.Meta(v, "mws.slot0.te"));
         Assert.Contains(v.ModelTransform.GetComponentsInChildren<Transform>(), t => t.name == "MobileWorkstation_forge");
@@ -148,7 +147,7 @@ public class MenuTests
         Play.Press();
         Play.Press();
         Assert.Equal("This spot is taken", Play.Tip());
-        Assert.Equal(1, Play.Count("forge"));
+        Assert.Equal(1, TestGame.Count("forge"));
         TestGame.Hold("cementMixer");
         Play.Spot(v, 1);
         Play.Press();
@@ -160,7 +159,7 @@ public class MenuTests
         Play.Spot(v, 1);
         Play.Press();
         Assert.Equal("That cannot be installed here", Play.Tip());
-        Assert.Equal(1, Play.Count("forge"));
+        Assert.Equal(1, TestGame.Count("forge"));
         Assert.Equal("goneModForge", TestGame.Meta(v, "mws.slot1"));
     }
 
@@ -185,7 +184,7 @@ public class MenuTests
         crate.Lock.Locked = false;
         Assert.True(TestGame.Pick(v, "mws_remove"));
         Assert.Equal("", TestGame.Meta(v, "mws.slot1"));
-        Assert.Equal(1, Play.Count("cntWoodWritableCrate"));
+        Assert.Equal(1, TestGame.Count("cntWoodWritableCrate"));
 
         // A crate with another stacked on it stays until the top one is off.
         TestGame.Hold("cntWoodWritableCrate", 2);
@@ -200,7 +199,7 @@ public class MenuTests
         Assert.True(TestGame.Pick(v, "mws_remove"));
         Assert.Equal("", TestGame.Meta(v, "mws.slot101"));
         Assert.Equal("", TestGame.Meta(v, "mws.slot101.at"));
-        Assert.Equal(1, Play.Count("cntWoodWritableCrate"));
+        Assert.Equal(1, TestGame.Count("cntWoodWritableCrate"));
     }
 
     [Fact]

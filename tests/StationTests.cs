@@ -66,7 +66,7 @@ public class StationTests
         te.Output[2] = new ItemStack();
         Assert.True(TestGame.Pick(v, "mws_remove"));
         Assert.Equal("", h.Get(0).Block);
-        Assert.Equal(1, TestGame.Player.bag.GetItemCount(ItemClass.GetItem("forge")) + TestGame.Player.inventory.GetItemCount(ItemClass.GetItem("forge")));
+        Assert.Equal(1, TestGame.Count("forge"));
     }
 
     [Fact]

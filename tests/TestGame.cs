@@ -74,6 +74,12 @@ public static class TestGame
         return true;
     }
 
+    // How many of an item the player has, bag and toolbelt together.
+    public static int Count(string _item)
+    {
+        return Player.bag.GetItemCount(ItemClass.GetItem(_item)) + Player.inventory.GetItemCount(ItemClass.GetItem(_item));
+    }
+
     public static string Meta(EntityVehicle _v, string _key)
     {
         return _v.GetVehicle().itemValue.TryGetMetadata(_key, out string s) ? s : null;

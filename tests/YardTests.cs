@@ -32,7 +32,6 @@ public class YardTests
         P.inventory.holdingItemItemValue.Quality = (ushort)_quality;
     }
 
-    static int Count(string _item) => P.bag.GetItemCount(ItemClass.GetItem(_item)) + P.inventory.GetItemCount(ItemClass.GetItem(_item));
 
     static float Drawn(EntityVehicle _v)
     {
@@ -66,15 +65,15 @@ public class YardTests
         Assert.NotNull(Visuals.FindDeep(v.transform, "MobileYard_plantedCorn2"));
         GameManager.RunFrames(1220);
         Assert.True(TestGame.Pick(v, "mws_yard"));
-        Assert.InRange(Count("foodCropCorn"), 2, 3);
+        Assert.InRange(TestGame.Count("foodCropCorn"), 2, 3);
         // Planted again and pulled while growing: the plant is not kept.
         TestGame.Hold("plantedCorn1");
         Assert.True(TestGame.Pick(v, "mws_yard"));
         Assert.True(TestGame.Pick(v, "mws_yard_take"));
-        Assert.Equal(1, Count("plantedCorn1"));
+        Assert.Equal(1, TestGame.Count("plantedCorn1"));
         Assert.Equal("farmPlotBlock||0||||", TestGame.Meta(v, "mws.yard0"));
         Assert.True(TestGame.Pick(v, "mws_yard_take"));
-        Assert.Equal(1, Count("farmPlotBlock"));
+        Assert.Equal(1, TestGame.Count("farmPlotBlock"));
     }
 
     [Fact]
@@ -159,8 +158,8 @@ public class YardTests
         window.TakeAll();
         wm.Close("dewcollector");
         Assert.True(TestGame.Pick(v, "mws_yard_take"));
-        Assert.Equal(2, Count("drinkJarRiverWater"));
-        Assert.Equal(1, Count("cntDewCollector"));
+        Assert.Equal(2, TestGame.Count("drinkJarRiverWater"));
+        Assert.Equal(1, TestGame.Count("cntDewCollector"));
     }
 
     [Fact]
