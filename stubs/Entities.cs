@@ -109,14 +109,17 @@ public class Entity : MonoBehaviour
         return new EntityActivationCommand[0];
     }
 
-    // Which commands the player may pick now: the plain ones stay as they are.
+    // Which commands the player may pick now: each update enables the game's own drive and take
+    // again; the others stay as they are.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateActivationCommands(EntityPlayerLocal _player)
     {
         bool any = false;
-        foreach (EntityActivationCommand c in GetActivationCommands())
+        EntityActivationCommand[] cmds = GetActivationCommands();
+        for (int i = 0; i < cmds.Length; i++)
         {
-            any |= c.enabled;
+            cmds[i].enabled |= cmds[i].commandId == "drive" || cmds[i].commandId == "take";
+            any |= cmds[i].enabled;
         }
         return any;
     }

@@ -67,6 +67,9 @@ public class StationTests
         Assert.True(TestGame.Pick(v, "mws_remove"));
         Assert.Equal("", h.Get(0).Block);
         Assert.Equal(1, TestGame.Count("forge"));
+        // With the last station off, the vehicle's own take comes back.
+        Assert.True(TestGame.Pick(v, "take"));
+        Assert.Equal(1, TestGame.Count(v.GetVehicle().itemValue.ItemClass.GetItemName()));
     }
 
     [Fact]
