@@ -259,9 +259,9 @@ namespace MobileWorkstations
                     Net.Request(OpenRequest, _h.V, _slot, "");
                 return;
             }
-            // On the host, a slot granted to a client cannot be opened; AccessedBy holds that
-            // player's entity id and is -1 when the slot is free.
-            if (_m.AccessedBy >= 0)
+            // On the host, a slot granted to a client, or held by the host through OpenQuiet, cannot
+            // be opened; AccessedBy holds that player's entity id and is -1 when the slot is free.
+            if (_m.AccessedBy >= 0 || hostHeld.Contains(Key(_h.V.entityId, _slot)))
             {
                 GameManager.ShowTooltip(_p, Localization.Get("mwsInUse"), string.Empty, "ui_denied");
                 return;

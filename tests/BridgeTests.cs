@@ -52,6 +52,10 @@ public class BridgeTests
         Assert.True(Bridge.OpenCrate(crate, a => answer = a));
         Assert.True(answer);
         Assert.False(Bridge.OpenCrate(crate, a => { }));
+        // The host's own window stays shut on a crate it holds quietly, so no close frees the hold.
+        Crates.Open(Stations.Of(v), 1, TestGame.Player);
+        GameManager.RunFrames(3);
+        Assert.False(UI.windowManager.IsWindowOpen(XUiC_LootWindowGroup.ID));
         Bridge.CloseCrate(crate);
         Assert.True(Bridge.OpenCrate(crate, a => { }));
         Bridge.CloseCrate(crate);
