@@ -466,13 +466,12 @@ namespace MobileWorkstations
       m.Burning = burning;
       m.Crafting = crafting;
       if (m.Craft != null && m.Craft.gameObject.activeSelf != crafting) m.Craft.gameObject.SetActive(crafting);
-      // Tools are only toggled when the mask changes; after Clear the -1 never matches, so a new
-      // model gets its tools set on its first draw.
-      if (tools != m.ToolMask) {
-        m.ToolMask = tools;
-        for (int i = 0; i < m.Tools.Length; i++) {
-          if (m.Tools[i] != null) m.Tools[i].gameObject.SetActive((tools & (1 << i)) != 0);
-        }
+      // Tools are only toggled where a tool object's shown state differs from its bit, since on a
+      // client the synced mask is already stored in ToolMask before this draw.
+      m.ToolMask = tools;
+      for (int i = 0; i < m.Tools.Length; i++) {
+        bool on = (tools & (1 << i)) != 0;
+        if (m.Tools[i] != null && m.Tools[i].gameObject.activeSelf != on) m.Tools[i].gameObject.SetActive(on);
       }
       // A station that does not use fuel counts as lit while it crafts.
       bool lit = burning || (crafting && m.TE != null && !m.TE.UsesFuel);

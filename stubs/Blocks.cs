@@ -41,11 +41,13 @@ public class BlockShapeModelEntity : BlockShape
 {
     public string modelName = "";
 
-    // The stand-in has no meshes: the clone is an object named after the model, with one renderer.
+    // The stand-in has no meshes: the clone is an object named after the model, with one renderer
+    // and the three tool objects, 1 to 3, that a workstation's model holds.
     public Transform CloneModel(BlockValue _bv, Transform _parent)
     {
         Transform t = new GameObject(modelName != "" ? modelName : _bv.ToString()).transform;
         t.gameObject.AddComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Game/Block"));
+        for (int i = 1; i <= 3; i++) { new GameObject(i.ToString()).transform.SetParent(t, false); }
         t.SetParent(_parent, false);
         return t;
     }

@@ -182,6 +182,8 @@ public class NetworkTests
         te.AddToQueue(CraftingManager.GetRecipe("resourceForgedIron"), 1);
         UI.windowManager.Close("workstation_forge");
         Until(() => m.Burning && m.Crafting, "burning");
+        // No tool went in, so the synced flags hide the tools the new model first showed.
+        Assert.DoesNotContain(m.Tools, _t => _t.gameObject.activeSelf);
         // What the server saved comes over as op 22 while the window is shut.
         Until(() => !m.Crafting && m.TE.Output.Any(_s => !_s.IsEmpty() && _s.itemValue.ItemClass.Name == "resourceForgedIron"), "crafted and synced", 20);
         Pick("mws_use");
