@@ -544,7 +544,10 @@ namespace MobileWorkstations
         public static void Hide()
         {
             // The outline is a child of the ghost, so it goes with it; Unity's Destroy takes
-            // effect at the end of the frame.
+            // effect at the end of the frame. The per-renderer material copies do not go with
+            // their objects, so they are destroyed here.
+            foreach (Material m in ghostMats) UnityEngine.Object.Destroy(m);
+            if (outline != null) foreach (Renderer r in outline.GetComponentsInChildren<Renderer>(true)) UnityEngine.Object.Destroy(r.material);
             if (ghost != null) UnityEngine.Object.Destroy(ghost.gameObject);
             ghost = null; ghostBlock = ""; ghostSlot = null; ghostMats.Clear();
             outline = null;

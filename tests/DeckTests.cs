@@ -36,10 +36,13 @@ public class DeckTests
         TestGame.Hold("forge");
         Play.Deck(v, 2.1f, 1.5f);
         Assert.Equal(new Color(0f, 0.5f, 0f), Tint(v));
+        Material tinted = Ghost(v).GetComponentsInChildren<Renderer>().Single().material;
         Assert.Equal("[RMB] to place Forge, [R] / [LMB] to turn", v.GetActivationText());
         Block.GetBlockByName("forge").RotateHoldingBlock(P.inventory.holdingItemData, true);
         GameManager.RunFrames(1);
         Assert.Equal(1f, (Ghost(v).rotation * Vector3.forward).x, 3);
+        // The ghost built again for the turn leaves no copy of the old one's material behind.
+        Assert.False(tinted);
         Play.Press();
         Assert.Equal("forge", TestGame.Meta(v, "mws.slot102"));
         Assert.Equal("0,2,0,1", TestGame.Meta(v, "mws.slot102.at"));
