@@ -184,12 +184,12 @@ namespace MobileWorkstations
             Hash = _r.ReadString();
             Users.Clear();
             int _n = _r.ReadInt32();
-            // Ids that are empty or fail to parse are skipped, so Users can end up shorter than
-            // the saved count.
-            for (int _i = 0; _i < _n && _i < MaxUsers; _i++)
+            // Every saved id is read so the fields after them stay in place; ids past MaxUsers, empty
+            // or failing to parse are skipped, so Users can end up shorter than the saved count.
+            for (int _i = 0; _i < _n; _i++)
             {
                 string _u = _r.ReadString();
-                if (_u != "" && PlatformUserIdentifierAbs.TryFromCombinedString(_u, out PlatformUserIdentifierAbs _p))
+                if (_i < MaxUsers && _u != "" && PlatformUserIdentifierAbs.TryFromCombinedString(_u, out PlatformUserIdentifierAbs _p))
                     Users.Add(_p);
             }
         }
