@@ -217,7 +217,7 @@ namespace MobileWorkstations
             try
             {
                 StationTE s = _te as StationTE;
-                // As with OpenCrate, the answer comes through _answer; op 22 and refusals from the
+                // As with OpenCrate, the answer comes through _answer; OpStationSync and refusals from the
                 // server reach StationTakes through the packet handler.
                 return s != null && StationTakes.Take(s, _answer);
             }

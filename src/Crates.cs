@@ -32,7 +32,7 @@ namespace MobileWorkstations
         /// Request codes sent through Net; Granted is tested as a bit of the flags that ServerOpen
         /// sends and FromServer reads.
         /// </summary>
-        const int OpenRequest = 18, CloseRequest = 20, Granted = 1;
+        const int OpenRequest = Net.OpCrateOpen, CloseRequest = Net.OpCrateClose, Granted = 1;
 
         /// <summary>
         /// Maps each crate block that can sit in a slot to the storage block its tile entity is

@@ -117,8 +117,8 @@ public class NetPackageMobileWorkstation : NetPackage
         {
             switch (op)
             {
-                case 0: Stations.ServerInstall(vehicle, slot, text, Sender); break;
-                case 17:
+                case Net.OpInstall: Stations.ServerInstall(vehicle, slot, text, Sender); break;
+                case Net.OpPlace:
                     //block name, a '|', then the piece
                     int bar = text.IndexOf('|');
                     Piece fresh;
@@ -127,19 +127,19 @@ public class NetPackageMobileWorkstation : NetPackage
                         Stations.ServerPlace(vehicle, text.Substring(0, bar), fresh, Sender);
                     }
                     break;
-                case 18: Crates.ServerOpen(vehicle, host, slot, Sender); break;
-                case 19: Crates.FromClient(host, slot, bytes, Sender); break;
-                case 20: Crates.ServerClose(host, slot, Sender); break;
-                case 21: Crates.ServerLock(host, slot, flags, text, Sender); break;
-                case 1: Stations.ServerRemove(vehicle, slot, Sender); break;
-                case 4: Stations.FromClient(host, slot, bytes, Sender); break;
-                case 7: Stations.ServerOpen(host, slot, Sender); break;
-                case 8: Stations.ServerClose(host, slot, Sender); break;
+                case Net.OpCrateOpen: Crates.ServerOpen(vehicle, host, slot, Sender); break;
+                case Net.OpCrateState: Crates.FromClient(host, slot, bytes, Sender); break;
+                case Net.OpCrateClose: Crates.ServerClose(host, slot, Sender); break;
+                case Net.OpCrateLock: Crates.ServerLock(host, slot, flags, text, Sender); break;
+                case Net.OpRemove: Stations.ServerRemove(vehicle, slot, Sender); break;
+                case Net.OpState: Stations.FromClient(host, slot, bytes, Sender); break;
+                case Net.OpOpen: Stations.ServerOpen(host, slot, Sender); break;
+                case Net.OpClose: Stations.ServerClose(host, slot, Sender); break;
                 // With no Sender, -1 is passed as the player's entity id.
-                case 9: Yard.ServerDo(vehicle, slot, text, Sender, Sender != null ? Sender.entityId : -1); break;
-                case 14: Yard.ServerDewOpen(vehicle, slot, Sender); break;
-                case 15: Yard.DewFromClient(vehicle, slot, bytes, Sender); break;
-                case 16: Yard.ServerDewClose(vehicle, slot, Sender); break;
+                case Net.OpYard: Yard.ServerDo(vehicle, slot, text, Sender, Sender != null ? Sender.entityId : -1); break;
+                case Net.OpDewOpen: Yard.ServerDewOpen(vehicle, slot, Sender); break;
+                case Net.OpDewState: Yard.DewFromClient(vehicle, slot, bytes, Sender); break;
+                case Net.OpDewClose: Yard.ServerDewClose(vehicle, slot, Sender); break;
                 default: break;
             }
             return;
@@ -147,25 +147,25 @@ public class NetPackageMobileWorkstation : NetPackage
 
         switch (op)
         {
-            case 2: Stations.ApplyInstalled(host, slot, text); break;
-            case 3: Stations.ApplyVisual(host, slot, flags); break;
-            case 4: Stations.FromServer(host, slot, bytes); break;
-            case 5: Stations.GiveLocal(text); break;
-            case 10: Yard.ApplyState(_world.GetEntity(vehicle) as EntityVehicle, slot, text); break;
-            case 11: Yard.HarvestLocal(text, true); break;
-            // Op 12 passes true to HarvestLocal unless the named block is a BlockPlantGrowing; op
-            // 11 always passes true.
-            case 12: Yard.HarvestLocal(text, !(Block.GetBlockByName(text, false) is BlockPlantGrowing)); break;
-            case 13: Yard.GiveLocal(text, flags, 1); break;
-            case 15: Yard.DewFromServer(_world.GetEntity(vehicle) as EntityVehicle, slot, bytes); break;
-            case 19: Crates.FromServer(vehicle, host, slot, bytes, flags); break;
-            case 22: StationTakes.Synced(host, slot, bytes); break;
+            case Net.OpInstalled: Stations.ApplyInstalled(host, slot, text); break;
+            case Net.OpVisual: Stations.ApplyVisual(host, slot, flags); break;
+            case Net.OpState: Stations.FromServer(host, slot, bytes); break;
+            case Net.OpGive: Stations.GiveLocal(text); break;
+            case Net.OpYardState: Yard.ApplyState(_world.GetEntity(vehicle) as EntityVehicle, slot, text); break;
+            case Net.OpHarvested: Yard.HarvestLocal(text, true); break;
+            // OpPulled passes true to HarvestLocal unless the named block is a BlockPlantGrowing;
+            // OpHarvested always passes true.
+            case Net.OpPulled: Yard.HarvestLocal(text, !(Block.GetBlockByName(text, false) is BlockPlantGrowing)); break;
+            case Net.OpGiveQ: Yard.GiveLocal(text, flags, 1); break;
+            case Net.OpDewState: Yard.DewFromServer(_world.GetEntity(vehicle) as EntityVehicle, slot, bytes); break;
+            case Net.OpCrateState: Crates.FromServer(vehicle, host, slot, bytes, flags); break;
+            case Net.OpStationSync: StationTakes.Synced(host, slot, bytes); break;
             default:
                 break;
         }
 
-        // Only clients reach here, and no case in the switch above takes op 6.
-        if (op == 6)
+        // Only clients reach here, and no case in the switch above takes OpRefused.
+        if (op == Net.OpRefused)
         {
             //a refusal is shown unless a quiet request already took it
             if (vehicle < 0 || (!Crates.QuietRefused(vehicle, slot) && !StationTakes.Refused(vehicle, slot)))

@@ -3,7 +3,7 @@
  * over the station traffic that already exists. On the host a take follows ServerOpen's reach,
  * lock and in-use rules, marks the slot open and answers at once. A client sends the open request
  * and answers when the server's station packet (Granted) or a refusal (Refused) comes back;
- * releasing sends the contents and the close. Synced loads what the server saved (op 22) into a
+ * releasing sends the contents and the close. Synced loads what the server saved (OpStationSync) into a
  * station this client knows. Three static tables keyed by vehicle and slot hold asks and takes.
  */
 using System;
@@ -128,7 +128,7 @@ namespace MobileWorkstations
             return true;
         }
 
-        // Op 22: a station this client holds or knows takes what the server saved.
+        // OpStationSync: a station this client holds or knows takes what the server saved.
         public static void Synced(Host _h, int _slot, byte[] _bytes)
         {
             StationTE te = _h?.Get(_slot)?.TE;

@@ -717,10 +717,10 @@ namespace MobileWorkstations
     void Send (int _i, string _act)
     {
       // On the host, ServerDo runs at once with no client and the primary player's id, so Give
-      // lands in the local inventory; a client sends request 9 with the action string.
+      // lands in the local inventory; a client sends OpYard with the action string.
       if (IsServer)
         ServerDo(V.entityId, _i, _act, null, GameManager.Instance.World.GetPrimaryPlayer()?.entityId ?? -1);
-      else Net.Request(9, V, _i, _act);
+      else Net.Request(Net.OpYard, V, _i, _act);
     }
 
     public static void ServerDo (int _vehicle, int _i, string _act, ClientInfo _who, int _playerId)
@@ -881,8 +881,8 @@ namespace MobileWorkstations
       var m = M[_i];
       if (!IsServer)
       {
-        // Request 14 makes the server run ServerDewOpen, which answers through DewFromServer.
-        Net.Request(14, V, _i, "");
+        // OpDewOpen makes the server run ServerDewOpen, which answers through DewFromServer.
+        Net.Request(Net.OpDewOpen, V, _i, "");
         return;
       }
       var pl = GameManager.Instance.World?.GetPrimaryPlayer();
@@ -923,8 +923,8 @@ namespace MobileWorkstations
       if (IsServer) { m.DewHostOpen = false; _te.Dirty = true; return; }
       if (!m.DewOpenHere) return;
       m.DewOpenHere = false;
-      // Request 16 makes the server run ServerDewClose for this client.
-      Net.Request(16, _te.Owner.V, _te.Spot, "");
+      // OpDewClose makes the server run ServerDewClose for this client.
+      Net.Request(Net.OpDewClose, _te.Owner.V, _te.Spot, "");
     }
 
     // A change in a client's open copy travels back to the server at once.
@@ -976,13 +976,13 @@ namespace MobileWorkstations
       var m = y?.Get(_i);
       var ui = LocalPlayerUI.GetUIForPrimaryPlayer();
       if (m == null || m.Item == "" || ui == null)
-      { if (_v != null) Net.Request(16, _v, _i, ""); return; } // nothing to show it on: the host must not wait for a close
+      { if (_v != null) Net.Request(Net.OpDewClose, _v, _i, ""); return; } // nothing to show it on: the host must not wait for a close
       // A client builds its own collector object the first time it opens one.
       if (m.Dew == null) m.Dew = new DewTE(y, _i);
       // Cleared before loading, so a failed load leaves no open copy for DewModified to send from.
       m.DewOpenHere = false;
       if (!m.Dew.Load(_bytes, TERead.FromServer))
-      { Net.Request(16, _v, _i, ""); return; } // the host still holds the collector open: close it once, or it stays locked
+      { Net.Request(Net.OpDewClose, _v, _i, ""); return; } // the host still holds the collector open: close it once, or it stays locked
       m.DewOpenHere = true;
       GameManager.Instance.StartCoroutine(OpenDewSoon(ui, m.Dew));
     }
