@@ -222,7 +222,7 @@ namespace MobileWorkstations
             if (_y < 0 || (_y > 0 && !Crates.IsCrate(_block))) return "mwsStackOnCrates";
             UnityEngine.Vector2Int foot = DeckSpec.Footprint(_block, _rot);
             // a crate takes only its own height
-            int top = Crates.IsCrate(_block) ? _y + DeckSpec.Tall(_block) : int.MaxValue;
+            int top = Crates.IsCrate(_block) ? _y + DeckSpec.Tall(_block) : Host.StationTop;
             // Every footprint cell is checked in turn, and the first failing check gives the
             // reason. The edge test comes first so Key and Overlaps only see cells on the deck.
             for (int cx = _x; cx < _x + foot.x; cx++)
@@ -262,7 +262,7 @@ namespace MobileWorkstations
             Vector3 origin = model.InverseTransformPoint(ray.origin - Origin.position);
             Vector3 dir = model.InverseTransformDirection(ray.direction).normalized;
             // The reach is the distance from Host.HitDistanceOf plus 0.25, capped at 4.5.
-            float reach = Mathf.Min(4.5f, Host.HitDistanceOf(_p, ray) + 0.25f);
+            float reach = Mathf.Min(Host.Reach, Host.HitDistanceOf(_p, ray) + 0.25f);
             int best = -1;
             Vector2Int foot = DeckSpec.Footprint(_block, _rot);
             for (int i = 0; i < _h.Spec.Decks.Length; i++)
@@ -349,7 +349,7 @@ namespace MobileWorkstations
             {
                 if (h?.Spec?.Decks == null || h.V == null || h.V.IsDead()) continue;
                 int slot = h.AimedRaw(p, out float slotDist, out UnityEngine.Vector3 hit);
-                if (slot >= 0 && slotDist < 4.5f)
+                if (slot >= 0 && slotDist < Host.Reach)
                 {
                     // The slot counts only when no deck lies nearer along the aim.
                     int onDeck = Aim(h, p, held, rot, out _, out _, out float deckT);

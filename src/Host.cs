@@ -27,7 +27,7 @@ namespace MobileWorkstations
     public const int StationTop = int.MaxValue;   //  nothing may stack on a station
 
     //  Farthest a station can be aimed at.
-    private const float Reach = 4.5f;
+    public const float Reach = 4.5f;
     public Host(EntityVehicle _v, SlotSpec _spec)
     {
       V = _v;
@@ -35,7 +35,7 @@ namespace MobileWorkstations
       // With decks the array always has 196 entries, so piece slots 100 to 195 exist and the
       // unused indices below 100 are skipped by AimedRaw; without decks it has one entry per fixed
       // slot, so FreePiece finds nothing and returns -1.
-      Modules = new Module[_spec.Decks != null ? 196 : _spec.Slots.Length];
+      Modules = new Module[_spec.Decks != null ? SlotSpec.PieceBase + SlotSpec.MaxPieces : _spec.Slots.Length];
       for (int i = 0; i < Modules.Length; i++) {
         Modules[i] = new Module();
       }
@@ -61,7 +61,7 @@ namespace MobileWorkstations
     public static bool IsPiece(int _slot)
     {
       // The same 100 at which piece indices begin in Modules.
-      return _slot >= 100;
+      return _slot >= SlotSpec.PieceBase;
     }
     //  The spec for a slot, deck or fixed; null if this vehicle has no such slot.
     public SlotSpec.Slot SlotAt(int _slot)
@@ -76,7 +76,7 @@ namespace MobileWorkstations
     }
     public int FreePiece()
     {
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         // A piece slot is free only with no computed slot, no block and not Stranded; the lowest
         // such index is returned.
         if (Modules[i].Slot == null && Modules[i].Block == "" && !Modules[i].Stranded) return i;
@@ -90,7 +90,7 @@ namespace MobileWorkstations
       Dictionary<int,int> tops = new Dictionary<int,int>();
       if (Spec.Decks == null || _deck < 0 || _deck >= Spec.Decks.Length) return tops;
       DeckSpec d = Spec.Decks[_deck];
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         Module m = Modules[i];
         if (i == _ignoreSlot || !m.OnDeck || m.Block == "" || m.At.Deck != _deck) continue;
         // A crate's top is its base plus its DeckSpec.Tall height, so a crate at Y 1 that is 2
@@ -115,7 +115,7 @@ namespace MobileWorkstations
     public bool Overlaps(int _deck, int _x, int _z, int _lo, int _hi, int _ignoreSlot, out bool _station)
     {
       _station = false;
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         Module m = Modules[i];
         if (i == _ignoreSlot || !m.OnDeck || m.Block == "" || m.At.Deck != _deck) continue;
         bool crate = Crates.IsCrate(m.Block);
@@ -134,7 +134,7 @@ namespace MobileWorkstations
     }
     public bool CrateTopAt(int _deck, int _x, int _z, int _y, int _ignoreSlot)
     {
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         Module m = Modules[i];
         if (i == _ignoreSlot || !m.OnDeck || m.Block == "" || m.At.Deck != _deck) continue;
         // Only a crate whose top is exactly _y counts, so this tells whether something placed at
@@ -151,7 +151,7 @@ namespace MobileWorkstations
       // Something at deck level rests on no crate, so there is nothing to check.
       if (_y <= 0) return true;
       Vector2Int s = DeckSpec.Footprint(_block, _rot);
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         Module m = Modules[i];
         if (!m.OnDeck || m.Crate == null || m.At.Deck != _deck) continue;
         if (m.At.Y + DeckSpec.Tall(m.Block) != _y) continue;
@@ -190,7 +190,7 @@ namespace MobileWorkstations
       // piece's base plus its Tall height and their footprints overlap.
       int top = m.At.Y + DeckSpec.Tall(m.Block);
       Vector2Int fp = DeckSpec.Footprint(m.Block, m.At.Rot);
-      for (int i = 100; i < Modules.Length; i++) {
+      for (int i = SlotSpec.PieceBase; i < Modules.Length; i++) {
         Module o = Modules[i];
         if (i == _slot || !o.OnDeck || o.Block == "" || o.At.Deck != m.At.Deck) continue;
         if (o.At.Y != top) continue;
@@ -306,7 +306,7 @@ namespace MobileWorkstations
       float bestT = float.MaxValue;
       for (int i = 0; i < Modules.Length; i++) {
         //  The deck slots continue after the fixed ones; the range gap is never indexed.
-        if (i == Spec.Slots.Length && Spec.Decks != null) i = 100;
+        if (i == Spec.Slots.Length && Spec.Decks != null) i = SlotSpec.PieceBase;
         if (i >= Modules.Length) break;
         SlotSpec.Slot s = SlotAt(i);
         // Empty piece slots have no box to aim at, but fixed slots are tested even when empty so a

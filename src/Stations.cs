@@ -206,7 +206,7 @@ namespace MobileWorkstations
             for (int i = 0; i < h.Modules.Length; i++)
             {
                 // after the fixed slots come the pieces on the decks
-                if (i == spec.Slots.Length && spec.Decks != null) { i = 100; }
+                if (i == spec.Slots.Length && spec.Decks != null) { i = SlotSpec.PieceBase; }
                 // A jump to 100 past the end of a short array stops the loop.
                 if (i >= h.Modules.Length) { break; }
                 // A retired fixed slot is never loaded in place. If its metadata still names a
@@ -231,7 +231,7 @@ namespace MobileWorkstations
                 }
             }
             // station decks: pieces that no longer fit where they stand are kept, with a warning
-            for (int i = 100; spec.Decks != null && i < h.Modules.Length; i++)
+            for (int i = SlotSpec.PieceBase; spec.Decks != null && i < h.Modules.Length; i++)
             {
                 Module head = h.Modules[i];
                 if (!head.OnDeck || head.Block == "") { continue; }

@@ -257,7 +257,7 @@ namespace MobileWorkstations
       // Normalised, so t measures length along the ray in local units.
       var d = f.InverseTransformDirection(ray.direction).normalized;
       // A spot behind whatever the ray hits first does not count.
-      float limit = Mathf.Min(4.5f, Host.HitDistanceOf(_p, ray) + 0.1f);
+      float limit = Mathf.Min(Host.Reach, Host.HitDistanceOf(_p, ray) + 0.1f);
       int best = -1;
       float bt = float.MaxValue;
       var spots = Spec.Spots;
