@@ -252,15 +252,15 @@ namespace MobileWorkstations
           float yt;
           int y = ya.AimedRaw(_p, out yt);
           if (y >= 0) {
-            bool ab, ad;
+            bool stationActs, yardActs;
             string q;
             // When both are hit, the yard wins if only its target responds to the use key, or if
             // it is nearer unless only the station responds; a station at 2.0 that responds keeps
             // the aim over a yard crate at 1.5 that does not.
-            ab = Actionable(_p, s);
-            ad = ya.Action(_p, y, out q) != null;
-            if (ad && !ab) return -1;
-            if (yt < st && !(ab && !ad)) return -1;
+            stationActs = Actionable(_p, s);
+            yardActs = ya.Action(_p, y, out q) != null;
+            if (yardActs && !stationActs) return -1;
+            if (yt < st && !(stationActs && !yardActs)) return -1;
           }
         }
       }
@@ -282,8 +282,7 @@ namespace MobileWorkstations
     //  The closest slot hit by the player's look, and its distance.
     public int AimedRaw(EntityPlayerLocal _p, out float _t)
     {
-      Vector3 unused;
-      return AimedRaw(_p, out _t, out unused);
+      return AimedRaw(_p, out _t, out _);
     }
 
     //  The closest station hit, and where the look entered it in the vehicle's space.
@@ -291,14 +290,14 @@ namespace MobileWorkstations
     {
       _t = float.MaxValue;
       _hit = Vector3.zero;
-      Transform via = V != null ? (V.ModelTransform != null ? V.ModelTransform : V.transform) : null;
-      if (_p == null || via == null) return -1;
+      Transform model = V != null ? (V.ModelTransform != null ? V.ModelTransform : V.transform) : null;
+      if (_p == null || model == null) return -1;
       //  Each slot's box is tested against the look ray, limited by the reach and by the
       //  game's own hit plus the slack.
       Ray look = _p.GetLookRay();
       // The look is carried into the model's local space, where slot positions and yaws are
       // defined; the direction is normalized so t is a distance.
-      Vector3 o = via.InverseTransformPoint(look.origin - Origin.position), d = via.InverseTransformDirection(look.direction).normalized;
+      Vector3 o = model.InverseTransformPoint(look.origin - Origin.position), d = model.InverseTransformDirection(look.direction).normalized;
       // With no valid game hit, HitDistance gives MaxValue and Reach alone limits the aim; a wall
       // 2 units away with slack 0.1 limits it to 2.1.
       float limit = Mathf.Min(Reach, HitDistance(_p, look) + Slack);
@@ -383,20 +382,20 @@ namespace MobileWorkstations
       WorldRayHitInfo info = _p.HitInfo;
       if (info == null || !info.bHitValid) return float.MaxValue;
       Vector3 aim = _look.direction.normalized;
-      float selfDist = float.MaxValue, selfD2 = float.MaxValue;
+      float bestAlong = float.MaxValue, bestSide = float.MaxValue;
       // Whichever of the two positions lies closer to the look line is used.
-      foreach (Vector3 base_ in new Vector3[] { info.hit.pos, info.hit.pos + Origin.position }) {
-        Vector3 to = base_ - _look.origin;
+      foreach (Vector3 pos in new Vector3[] { info.hit.pos, info.hit.pos + Origin.position }) {
+        Vector3 to = pos - _look.origin;
         float along = Vector3.Dot(to, aim);
         float side = (to - aim * along).sqrMagnitude;
         // Points behind the eye are skipped.
-        if (along <= 0f || side >= selfD2) continue;
-        selfD2 = side;
-        selfDist = along;
+        if (along <= 0f || side >= bestSide) continue;
+        bestSide = side;
+        bestAlong = along;
       }
       // A squared sideways distance of 1 is one unit off the line.
-      if (selfD2 >= 1f) return float.MaxValue;
-      return selfDist;
+      if (bestSide >= 1f) return float.MaxValue;
+      return bestAlong;
     }
 
     //  Applies a station's lit and held-tool state, and grows or clears the model as its block
@@ -427,9 +426,9 @@ namespace MobileWorkstations
       }
       //  Collider separate from the visible model; gone with the block.
       if (m.Block != "" && m.Solid == null) {
-        SlotSpec.Slot sfix = SlotAt(_slot);
+        SlotSpec.Slot slot = SlotAt(_slot);
         // Built once while the block stays; Clear destroys it when the block changes.
-        if (sfix != null) m.Solid = Visuals.Solid(this, sfix, m.Block, m.Model);
+        if (slot != null) m.Solid = Visuals.Solid(this, slot, m.Block, m.Model);
       }
       //  No model, or a crate without a station: nothing lights up.
       if (m.Model == null || (m.TE == null && m.Crate != null)) {

@@ -140,8 +140,8 @@ namespace MobileWorkstations
                     // station; a stranded module that still names a block keeps its flag.
                     if (q.Slot < q.H.Modules.Length)
                     {
-                        Module head = q.H.Modules[q.Slot];
-                        if (head.Stranded && head.Block == "") { head.Stranded = false; }
+                        Module m = q.H.Modules[q.Slot];
+                        if (m.Stranded && m.Block == "") { m.Stranded = false; }
                     }
                     VehicleManager.Instance?.TriggerSave();
                     // The stack count printed is one less than the bag's size.
@@ -233,12 +233,12 @@ namespace MobileWorkstations
             // station decks: pieces that no longer fit where they stand are kept, with a warning
             for (int i = SlotSpec.PieceBase; spec.Decks != null && i < h.Modules.Length; i++)
             {
-                Module head = h.Modules[i];
-                if (!head.OnDeck || head.Block == "") { continue; }
-                string why = Decks.Why(h, head.At.Deck, head.Block, head.At.X, head.At.Z, head.At.Rot, head.At.Y, i);
+                Module m = h.Modules[i];
+                if (!m.OnDeck || m.Block == "") { continue; }
+                string why = Decks.Why(h, m.At.Deck, m.Block, m.At.X, m.At.Z, m.At.Rot, m.At.Y, i);
                 if (why != null)
                 {
-                    Log.Warning("[MobileWorkstations] the " + head.Block + " on " + _v + " at " + head.At
+                    Log.Warning("[MobileWorkstations] the " + m.Block + " on " + _v + " at " + m.At
                         + " no longer fits (" + why + "); placed anyway");
                 }
             }
@@ -314,18 +314,18 @@ namespace MobileWorkstations
             {
                 // The piece is set on the deck before the module gets its block, then its crate or
                 // station is rebuilt from the saved data string.
-                Module head = _h.Modules[to];
+                Module m = _h.Modules[to];
                 _h.SetPiece(to, block, bestAt);
-                head.Block = block;
+                m.Block = block;
                 if (Crates.IsCrate(block))
                 {
-                    head.Crate = Crates.Make(_h, to, block);
-                    if (data != "") { head.Crate.LoadBase64(data); }
+                    m.Crate = Crates.Make(_h, to, block);
+                    if (data != "") { m.Crate.LoadBase64(data); }
                 }
                 else
                 {
-                    head.TE = new StationTE(_h, to, block);
-                    if (data != "") { head.TE.Load(Convert.FromBase64String(data), TERead.Persistency); }
+                    m.TE = new StationTE(_h, to, block);
+                    if (data != "") { m.TE.Load(Convert.FromBase64String(data), TERead.Persistency); }
                 }
                 // Only the server writes: the new piece is saved, and the old slot's block and
                 // data keys are emptied so the next load does not find the station there again.
@@ -357,12 +357,12 @@ namespace MobileWorkstations
             {
                 Host h = kvp.Value;
                 if (h == null || h.V == null || h.V.IsDead()) { continue; }
-                int test = h.Aimed(_p);
-                if (test < 0) { continue; }
+                int aimed = h.Aimed(_p);
+                if (aimed < 0) { continue; }
                 float d = (h.V.position - _p.position).sqrMagnitude;
                 if (d >= nearest) { continue; }
                 nearest = d;
-                slot = test;
+                slot = aimed;
                 _host = h;
             }
             return slot;
@@ -477,45 +477,45 @@ namespace MobileWorkstations
                 {
                     for (int i = 0; i < h.Modules.Length; i++)
                     {
-                        Module head = h.Modules[i];
+                        Module m = h.Modules[i];
                         // Crate modules have no tick: a reader who left is released and, when
                         // dirty, the crate gets a throttled save.
-                        if (head.TE == null)
+                        if (m.TE == null)
                         {
                             // a crate only saves; a player who went away is let go
-                            if (head.Crate != null)
+                            if (m.Crate != null)
                             {
                                 try
                                 {
-                                    if (head.AccessedBy >= 0 && !(world.GetEntity(head.AccessedBy) is EntityPlayer))
+                                    if (m.AccessedBy >= 0 && !(world.GetEntity(m.AccessedBy) is EntityPlayer))
                                     {
-                                        head.AccessedBy = -1; // the player went away without closing
+                                        m.AccessedBy = -1; // the player went away without closing
                                     }
                                     // Dirty together with NextSave limits a module to one save
                                     // every five seconds; FlushAll ignores that limit.
-                                    if (head.Dirty && now >= head.NextSave) { Save(h, i); }
+                                    if (m.Dirty && now >= m.NextSave) { Save(h, i); }
                                 }
                                 catch (Exception e) { Failed(h, i, "save", e); }
                             }
                             continue;
                         }
                         // the player went away without closing the window
-                        if (head.AccessedBy >= 0 && !(world.GetEntity(head.AccessedBy) is EntityPlayer))
+                        if (m.AccessedBy >= 0 && !(world.GetEntity(m.AccessedBy) is EntityPlayer))
                         {
-                            head.AccessedBy = -1;
+                            m.AccessedBy = -1;
                         }
                         // with a player reading it the window is the whole truth;
                         // ticking here too would fight the packets that keep it updated
-                        if (head.AccessedBy < 0)
+                        if (m.AccessedBy < 0)
                         {
-                            try { head.TE.UpdateTick(world); }
+                            try { m.TE.UpdateTick(world); }
                             catch (Exception e) { Failed(h, i, "tick", e); }
                         }
                         try
                         {
                             // Save and Flags share one try, so a save that throws also skips this
                             // tick's flag broadcast.
-                            if (head.Dirty && now >= head.NextSave) { Save(h, i); }
+                            if (m.Dirty && now >= m.NextSave) { Save(h, i); }
                             Flags(h, i, now);
                         }
                         catch (Exception e) { Failed(h, i, "save", e); }
@@ -1011,21 +1011,21 @@ namespace MobileWorkstations
         /// <summary>A request to open a station (client side).</summary>
         public static void Open(Host _h, int _slot)
         {
-            Module head = _h?.Get(_slot);
+            Module m = _h?.Get(_slot);
             // An empty slot opens nothing.
-            if (head == null || head.Block == "") { return; }
+            if (m == null || m.Block == "") { return; }
             if (IsServer)
             {
                 // busy: another player's window, or a take holds it
-                if (head.TE == null || head.AccessedBy >= 0 || StationTakes.HostHolds(_h, _slot))
+                if (m.TE == null || m.AccessedBy >= 0 || StationTakes.HostHolds(_h, _slot))
                 {
-                    EntityPlayerLocal p0 = GameManager.Instance.World.GetPrimaryPlayer();
-                    if (p0 != null) { GameManager.ShowTooltip(p0, Localization.Get("mwsInUse", false), string.Empty, "ui_denied", null); }
+                    EntityPlayerLocal p = GameManager.Instance.World.GetPrimaryPlayer();
+                    if (p != null) { GameManager.ShowTooltip(p, Localization.Get("mwsInUse", false), string.Empty, "ui_denied", null); }
                     return;
                 }
                 // HostOpen is set at once, so ServerOpen and ServerRemove refuse others during the
                 // two frames before the window appears.
-                head.HostOpen = true;
+                m.HostOpen = true;
                 GameManager.Instance.StartCoroutine(OpenSoon(_h, _slot));
             }
             else
@@ -1034,8 +1034,8 @@ namespace MobileWorkstations
                 // decision, whose reply FromServer turns into an open window.
                 if (StationTakes.Busy(_h, _slot))
                 {
-                    EntityPlayerLocal p2 = GameManager.Instance.World.GetPrimaryPlayer();
-                    if (p2 != null) { GameManager.ShowTooltip(p2, Localization.Get("mwsInUse", false), string.Empty, "ui_denied", null); }
+                    EntityPlayerLocal p = GameManager.Instance.World.GetPrimaryPlayer();
+                    if (p != null) { GameManager.ShowTooltip(p, Localization.Get("mwsInUse", false), string.Empty, "ui_denied", null); }
                     return;
                 }
                 Net.Request(Net.Op.Open, _h.V, _slot);
@@ -1047,9 +1047,9 @@ namespace MobileWorkstations
         {
             yield return null;
             yield return null;
-            Module h = _h.Get(_slot);
+            Module m = _h.Get(_slot);
             // Closed clears HostOpen, so a close that came in between means nothing opens.
-            if (h != null && h.HostOpen) { OpenWindow(_h, _slot); }
+            if (m != null && m.HostOpen) { OpenWindow(_h, _slot); }
         }
 
         /// <summary>Opens the game's own window on one of this vehicle's stations (client side).</summary>
@@ -1318,21 +1318,21 @@ namespace MobileWorkstations
             }
 
             // every carried station across every joined vehicle, in order
-            List<KeyValuePair<Host, int>> pack = new List<KeyValuePair<Host, int>>();
+            List<KeyValuePair<Host, int>> stations = new List<KeyValuePair<Host, int>>();
             // Works on a copy of the joined list; stations are ordered by vehicle as Joined lists
             // them, then by slot index.
             foreach (EntityVehicle joined in new List<EntityVehicle>(Joined(v)))
             {
-                if (Of(joined) is Host off)
+                if (Of(joined) is Host host)
                 {
-                    for (int i = 0; i < off.Modules.Length; i++)
+                    for (int i = 0; i < host.Modules.Length; i++)
                     {
-                        if (off.HasStation(i)) { pack.Add(new KeyValuePair<Host, int>(off, i)); }
+                        if (host.HasStation(i)) { stations.Add(new KeyValuePair<Host, int>(host, i)); }
                     }
                 }
             }
 
-            if (pack.Count == 0)
+            if (stations.Count == 0)
             {
                 GameManager.ShowTooltip(_p, Localization.Get("mwsNoStation", false));
                 return;
@@ -1341,12 +1341,12 @@ namespace MobileWorkstations
             // idx is -1 when the last station opened is not in the list, and (−1+1) % n opens the
             // first. Example: three stations with the third opened last gives (2+1) % 3 = 0,
             // wrapping to the first.
-            int idx = pack.FindIndex(q => q.Key.V.entityId == riderVehicle && q.Value == riderSlot);
+            int idx = stations.FindIndex(q => q.Key.V.entityId == riderVehicle && q.Value == riderSlot);
             // When stepping, a lone station already opened is left alone; a plain press opens it
             // again.
-            if (_stepping && pack.Count == 1 && idx == 0) { return; } // one station: nothing to hop to
+            if (_stepping && stations.Count == 1 && idx == 0) { return; } // one station: nothing to hop to
 
-            KeyValuePair<Host, int> next = pack[(idx + 1) % pack.Count]; // the next one, or the first
+            KeyValuePair<Host, int> next = stations[(idx + 1) % stations.Count]; // the next one, or the first
             // Remembered before Open runs, so a refused open still moves the next press on.
             riderVehicle = next.Key.V.entityId;
             riderSlot = next.Value;
