@@ -94,10 +94,10 @@ namespace MobileWorkstations
         {
             using (MemoryStream ms = new MemoryStream())
             {
-                using (PooledBinaryWriter pos = MemoryPools.poolBinaryWriter.AllocSync(false))
+                using (PooledBinaryWriter w = MemoryPools.poolBinaryWriter.AllocSync(false))
                 {
-                    pos.SetBaseStream(ms);
-                    StreamCompat.Write.Invoke(this, pos, (int)_mode);
+                    w.SetBaseStream(ms);
+                    StreamCompat.Write.Invoke(this, w, (int)_mode);
                 }
                 // The writer is disposed first, so its data has reached the stream before ToArray.
                 return ms.ToArray();
@@ -110,10 +110,10 @@ namespace MobileWorkstations
             try
             {
                 using (MemoryStream ms = new MemoryStream(_bytes))
-                using (PooledBinaryReader pos = MemoryPools.poolBinaryReader.AllocSync(false))
+                using (PooledBinaryReader r = MemoryPools.poolBinaryReader.AllocSync(false))
                 {
-                    pos.SetBaseStream(ms);
-                    StreamCompat.Read.Invoke(this, pos, (int)_mode);
+                    r.SetBaseStream(ms);
+                    StreamCompat.Read.Invoke(this, r, (int)_mode);
                 }
                 // Whatever position the record held, the collector stays at its fixed spot in the
                 // private chunk.

@@ -233,13 +233,13 @@ namespace MobileWorkstations
         if (w >= 0)
         {
           string t;
-          bool yours = Action(_p, i, out t) != null;
-          bool drives = h.Actionable(_p, w);
+          bool yardActs = Action(_p, i, out t) != null;
+          bool stationActs = h.Actionable(_p, w);
           // Worked cases: the station has something to do and the spot has not, so the station
           // wins; both have something to do and the station is nearer, so the station wins; only
           // the spot has something to do, so the spot wins even when the station is nearer.
-          if (drives && !yours) return -1;
-          if (tw < td && (!yours || drives)) return -1; // the station is nearer
+          if (stationActs && !yardActs) return -1;
+          if (tw < td && (!yardActs || stationActs)) return -1; // the station is nearer
         }
       }
       return i;
@@ -325,7 +325,7 @@ namespace MobileWorkstations
       return raw * PowerSource.PowerOutputModifier;
     }
 
-    // How much of a stepper the yard's panels cover, 0..1 (0 when there is no yard on it).
+    // How much of the vehicle's SolarNeed the yard's panels cover, 0..1 (0 when there is no yard on it).
     public static float SolarShare (EntityVehicle _v)
     {
       // Reads only the cache and never creates a yard. For example, 45 watts against a SolarNeed
@@ -537,17 +537,17 @@ namespace MobileWorkstations
         case YardKind.Plot:
           if (m.Item == "")
           {
-            string seed = Carried(_p, IsFarmPlot);
-            if (seed == null) return null;
-            _what = string.Format(Localization.Get("mwsPutIn"), ItemName(seed));
-            return "soil:" + seed;
+            string plot = Carried(_p, IsFarmPlot);
+            if (plot == null) return null;
+            _what = string.Format(Localization.Get("mwsPutIn"), ItemName(plot));
+            return "soil:" + plot;
           }
           if (m.Crop == "")
           {
-            string s2 = Carried(_p, n => IsSeed(Block.GetBlockByName(n, false)));
-            if (s2 == null) return null;
-            _what = string.Format(Localization.Get("mwsPlant"), ItemName(s2));
-            return "plant:" + s2;
+            string seed = Carried(_p, n => IsSeed(Block.GetBlockByName(n, false)));
+            if (seed == null) return null;
+            _what = string.Format(Localization.Get("mwsPlant"), ItemName(seed));
+            return "plant:" + seed;
           }
           // Harvest is offered only when ReadyAt is 0 and the crop block is no longer a growing
           // plant, the same test ServerDo applies.
@@ -1273,8 +1273,8 @@ namespace MobileWorkstations
         if (_ownerOnly)
         {
           // With no client for that entity, as for the host's own player, nothing is sent.
-          var hasIt = CM.Clients?.ForEntityId(_d.EntityId);
-          if (hasIt != null) hasIt.SendPackage(pkg);
+          var client = CM.Clients?.ForEntityId(_d.EntityId);
+          if (client != null) client.SendPackage(pkg);
           return;
         }
         CM.SendPackage(pkg, false, -1, -1, -1, null, 192, false);
@@ -1296,8 +1296,7 @@ namespace MobileWorkstations
         var node = Visuals.FindDeep(V.transform, s.Show);
         // The node is touched only when its active state differs from whether the spot holds an
         // item.
-        bool off = node != null && node.gameObject.activeSelf != (m.Item != "");
-        if (off) node.gameObject.SetActive(m.Item != "");
+        if (node != null && node.gameObject.activeSelf != (m.Item != "")) node.gameObject.SetActive(m.Item != "");
       }
       // Plots show their crop stage and banks show the bank; collectors and beds get no model of
       // their own.
