@@ -231,11 +231,11 @@ namespace MobileWorkstations
                 {
                     if (!deck.Inside(cx, cz)) return "mwsDeckEdge";
                     if (deck.Blocked.Contains(deck.Key(cx, cz))) return "mwsDeckBlocked";
-                    bool onCrate;
-                    // An overlap found while stacking is reported as a stacking problem, so aiming
-                    // at the side of a crate stack reads as such.
-                    if (_h.Overlaps(_deck, cx, cz, _y, top, _ignoreSlot, out onCrate))
-                        return _y > 0 && onCrate ? "mwsStackOnCrates" : "mwsDeckTaken";
+                    bool onStation;
+                    // An overlap with a station found while stacking is reported as a stacking
+                    // problem, as only crates take a stack; any other overlap means the cell is taken.
+                    if (_h.Overlaps(_deck, cx, cz, _y, top, _ignoreSlot, out onStation))
+                        return _y > 0 && onStation ? "mwsStackOnCrates" : "mwsDeckTaken";
                     // Every cell under a raised crate must be a crate top at that height according
                     // to CrateTopAt, so a stack cannot hang over empty cells.
                     if (_y > 0 && !_h.CrateTopAt(_deck, cx, cz, _y, _ignoreSlot)) return "mwsStackOnCrates";
@@ -342,8 +342,8 @@ namespace MobileWorkstations
             int rot = HeldRot(p);
             bool isCrate = Crates.IsCrate(held);
             // A crate may also be aimed at a module already standing, to stack another one on it.
-            float modDist = float.MaxValue;
-            // modDist is the nearest stack or deck distance so far across all hosts; a farther one
+            float bestDist = float.MaxValue;
+            // bestDist is the nearest stack or deck distance so far across all hosts; a farther one
             // on a later host does not replace it.
             foreach (Host h in Stations.AllHosts())
             {
@@ -357,13 +357,13 @@ namespace MobileWorkstations
                     if (onDeck < 0 || slotDist <= deckT)
                     {
                         // Only a crate looks for a stack, and only on pieces seated on a deck.
-                        if (isCrate && slotDist < modDist && Host.IsPiece(slot))
+                        if (isCrate && slotDist < bestDist && Host.IsPiece(slot))
                         {
                             Module om = h.Get(slot);
                             if (om != null && om.OnDeck && om.Block != "" && StackTarget(h, om, hit,
                                     out int ox, out int oz, out int oy))
                             {
-                                modDist = slotDist;
+                                bestDist = slotDist;
                                 AimHost = h; AimDeck = om.At.Deck;
                                 AimX = ox; AimZ = oz; AimY = oy; AimOn = slot;
                                 continue;
@@ -376,9 +376,9 @@ namespace MobileWorkstations
                     }
                 }
                 int deck = Aim(h, p, held, rot, out int x, out int z, out float t);
-                if (deck >= 0 && t < modDist)
+                if (deck >= 0 && t < bestDist)
                 {
-                    modDist = t;
+                    bestDist = t;
                     AimHost = h; AimDeck = deck; AimX = x; AimZ = z; AimY = 0; AimOn = -1;
                 }
             }
@@ -395,9 +395,8 @@ namespace MobileWorkstations
             if (AimWhy == null && !AimHost.MayStackOn(AimDeck, held, AimX, AimZ, rot, AimY,
                     Platform.PlatformManager.InternalLocalUserIdentifier))
                 AimWhy = "mwsStackNotYours";
-            Host h2 = AimHost;
             // The ghost is shown even when refused, then in red.
-            Show(h2, h2.Spec.Decks[AimDeck].SlotFor(held, AimX, AimZ, rot, AimY), held, AimWhy == null);
+            Show(AimHost, AimHost.Spec.Decks[AimDeck].SlotFor(held, AimX, AimZ, rot, AimY), held, AimWhy == null);
         }
 
         /// <summary>
@@ -492,13 +491,13 @@ namespace MobileWorkstations
                     outline = UnityEngine.Object.Instantiate(OutlineTemplate, ghost, false).transform;
                     outline.gameObject.SetActive(true);
                     outline.localRotation = Quaternion.identity;
-                    Vector3 fit = SlotSpec.Size(_block);
+                    Vector3 size = SlotSpec.Size(_block);
                     // The outline matches the block size, at least 1 on each side, times
                     // ShrinkScale for this slot, and is raised half its height so it rests on the
                     // slot.
                     float shrink = SlotSpec.ShrinkScale(_block, _slot);
-                    outline.localScale = new Vector3(Mathf.Max(1f, fit.x), Mathf.Max(1f, fit.y),
-                        Mathf.Max(1f, fit.z)) * shrink;
+                    outline.localScale = new Vector3(Mathf.Max(1f, size.x), Mathf.Max(1f, size.y),
+                        Mathf.Max(1f, size.z)) * shrink;
                     // centred on the slot, lifted a hair off the surface
                     outline.localPosition = new Vector3(0f, (outline.localScale.y * 0.5f) + 0.01f, 0f);
                     foreach (Transform t in outline.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = 2;
@@ -507,8 +506,8 @@ namespace MobileWorkstations
             // The ghost hangs under the model's Mesh child, or the model itself, and is placed
             // from the slot's model-local point every frame so it follows the vehicle.
             Transform model = _h.V.ModelTransform != null ? _h.V.ModelTransform : _h.V.transform;
-            Transform host = model.Find("Mesh") ?? model;
-            if (ghost.parent != host) ghost.SetParent(host, false);
+            Transform parent = model.Find("Mesh") ?? model;
+            if (ghost.parent != parent) ghost.SetParent(parent, false);
             ghost.position = model.TransformPoint(_slot.At);
             ghost.rotation = model.rotation * Quaternion.Euler(0f, _slot.Yaw, 0f);
             if (_ok != ghostOk)
@@ -524,9 +523,9 @@ namespace MobileWorkstations
                     m.EnableKeyword("_EMISSION");
                     if (m.HasProperty(tex))
                     {
-                        Texture w = m.GetTexture(tex);
+                        Texture mainTex = m.GetTexture(tex);
                         // Emission takes the main texture, or white when there is none.
-                        m.SetTexture("_EmissionMap", w ? w : Texture2D.whiteTexture);
+                        m.SetTexture("_EmissionMap", mainTex ? mainTex : Texture2D.whiteTexture);
                     }
                     m.SetColor("_EmissionColor", new Color(0.7f, 0.7f, 0.7f));
                     // An allowed placement renders with One/Zero at full alpha; a refused one uses
