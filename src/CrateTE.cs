@@ -10,12 +10,6 @@ using UnityEngine;
 
 namespace MobileWorkstations
 {
-    // The flags Bytes is asked for to send a crate's lock state.
-    public static class CrateState
-    {
-        public const byte Locks = CrateTE.HasLock, Padlock = CrateTE.HasLock;
-    }
-
     /// <summary>
     /// A crate carried in a vehicle slot: a storage tile entity that lives in a private chunk
     /// of its own and reports its changes to the vehicle that holds it.

@@ -636,8 +636,7 @@ namespace MobileWorkstations
             // before loading.
             if (_m.Crate == null)
                 _m.Crate = Make(_h, _slot, _m.Block);
-            bool _ok = _m.Crate.Load(_bytes, true);
-            if (_ok && (_flags & Granted) != 0)
+            if (_m.Crate.Load(_bytes, true) && (_flags & Granted) != 0)
                 OpenWindow(_m.Crate);
         }
 

@@ -652,7 +652,7 @@ namespace MobileWorkstations
             if (s.TE != null)
             { Net.StationToAll(_h.V, _slot, s.TE.Bytes(TEWrite.ToClient), s.AccessedBy); }
             if (s.Crate != null)
-            { Net.CrateToAll(_h.V, _slot, s.Crate.Bytes(CrateState.Locks | CrateState.Padlock), s.AccessedBy); }
+            { Net.CrateToAll(_h.V, _slot, s.Crate.Bytes(CrateTE.HasLock), s.AccessedBy); }
             // Only pieces have a place key, written as "" once the piece is off the deck or has no
             // block, so Load then finds no place.
             if (Host.IsPiece(_slot))
@@ -855,7 +855,7 @@ namespace MobileWorkstations
             // goes to everyone (-1).
             Save(h, _slot);
             Net.Installed(h.V, _slot, _block);
-            if (slot.Crate != null) { Net.CrateState(-1, h.V, _slot, slot.Crate.Bytes(CrateState.Locks), 0); }
+            if (slot.Crate != null) { Net.CrateState(-1, h.V, _slot, slot.Crate.Bytes(CrateTE.HasLock), 0); }
             h.Draw(_slot);
             Log.Out("[MobileWorkstations] " + _block + " bolted onto " + h.V + " spot " + _slot);
         }
@@ -959,7 +959,7 @@ namespace MobileWorkstations
             Save(h, to);
             // Clients get "block|place" so they set the same piece on their copy of the deck.
             Net.Installed(h.V, to, _block + "|" + _at);
-            if (s.Crate != null) { Net.CrateState(-1, h.V, to, s.Crate.Bytes(CrateState.Locks), 0); }
+            if (s.Crate != null) { Net.CrateState(-1, h.V, to, s.Crate.Bytes(CrateTE.HasLock), 0); }
             h.Draw(to);
             Log.Out("[MobileWorkstations] " + _block + " placed on " + h.V + " deck " + _at.Deck + " cell " + _at.X + "," + _at.Z + " turned " + (_at.Rot * 90) + " (piece " + to + ")");
         }

@@ -27,11 +27,11 @@ namespace MobileWorkstations
         {
             get
             {
-                return string.Join(", ", new[] { Found("write", typeof(PooledBinaryWriter)), Found("read", typeof(PooledBinaryReader)) }.Where(_s => _s != ""));
+                return string.Join(", ", new[] { IfMissing("write", typeof(PooledBinaryWriter)), IfMissing("read", typeof(PooledBinaryReader)) }.Where(_s => _s != ""));
             }
         }
 
-        static string Found(string _name, Type _stream) => Pick(_name, _stream).M != null ? "" : "TileEntity." + _name + "(" + _stream.Name + ", mode)";
+        static string IfMissing(string _name, Type _stream) => Pick(_name, _stream).M != null ? "" : "TileEntity." + _name + "(" + _stream.Name + ", mode)";
 
         // A public instance method with the stream, then an int or enum mode, then only optional
         // parameters; the fewest parameters wins.
