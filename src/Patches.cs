@@ -165,8 +165,8 @@ public static class Patches
                     __0(new EntityActivationCommand("mws_remove", "wrench", null));
                 }
                 // Crate commands only where the vehicle takes crates.
-                var z = SlotSpec.For(__instance);
-                if (z != null && z.TakesCrates())
+                var spec = SlotSpec.For(__instance);
+                if (spec != null && spec.TakesCrates())
                 {
                     __0(new EntityActivationCommand("mws_lock", "lock", null));
                     __0(new EntityActivationCommand("mws_unlock", "unlock", null));
@@ -208,8 +208,8 @@ public static class Patches
                 var m = h?.Get(on);
                 // The yard aim is only tested when no station spot is aimed, so a station spot
                 // takes precedence over a yard spot at the same point.
-                var oyy = on < 0 && __0 != null && y != null ? y.Aimed(__0) : -1;
-                var yy = y != null && y.Any;
+                var oy = on < 0 && __0 != null && y != null ? y.Aimed(__0) : -1;
+                var yardHasItems = y != null && y.Any;
                 // ok gates every mod command: a player, a living vehicle, permission to use it,
                 // and the player not sitting in anything.
                 bool ok = __0 != null && !v.IsDead() && Patches.MayUse(v)
@@ -240,11 +240,11 @@ public static class Patches
                     else if (c.commandId == "mws_code")
                         c.enabled = ok && m != null && h.HasCrate(on) && m.Crate.CanCode(__0);
                     else if (c.commandId == "mws_yard")
-                        c.enabled = ok && oyy >= 0 && y.Action(__0, oyy, out _) != null;
+                        c.enabled = ok && oy >= 0 && y.Action(__0, oy, out _) != null;
                     else if (c.commandId == "mws_yard_take")
-                        c.enabled = ok && oyy >= 0 && y.TakeAction(__0, oyy) != null;
+                        c.enabled = ok && oy >= 0 && y.TakeAction(__0, oy) != null;
                     // With any station or yard item aboard, "take" hides.
-                    else if (c.commandId == "take" && ((h != null && h.AnyStation) || yy))
+                    else if (c.commandId == "take" && ((h != null && h.AnyStation) || yardHasItems))
                         c.enabled = false;
                     // Each entry is written back into the array after its flag is set.
                     cmds[i] = c;
@@ -336,36 +336,36 @@ public static class Patches
                     var y = Yard.Of(v);
                     var oy = y != null ? y.Aimed(p) : -1;
                     if (oy < 0) return;
-                    // ibt stays -1 when the yard action is not available, so the search below is
-                    // skipped.
-                    int ibt = -1;
+                    // yardPick stays -1 when the yard action is not available, so the search below
+                    // is skipped.
+                    int yardPick = -1;
                     bool avail = y.Action(p, oy, out _) != null;
                     // Finds the radial item whose state flag is set and whose CommandIndex points
                     // at the mws_yard command.
-                    for (int k = 0; k < ctx.Commands.Length && ibt < 0 && avail; k++)
+                    for (int k = 0; k < ctx.Commands.Length && yardPick < 0 && avail; k++)
                         if (ctx.Commands[k].commandId == "mws_yard")
                             for (int j = 0; j < __instance.menuItem.Length; j++)
-                                if (__instance.menuItemState[j] && __instance.menuItem[j].CommandIndex == k) { ibt = j; break; }
+                                if (__instance.menuItemState[j] && __instance.menuItem[j].CommandIndex == k) { yardPick = j; break; }
                     // Fallback: the first item whose state flag is false.
-                    if (ibt < 0)
+                    if (yardPick < 0)
                         for (int j = 0; j < __instance.menuItemState.Length; j++)
-                            if (!__instance.menuItemState[j]) { ibt = j; break; }
-                    if (ibt >= 0) __instance.selectedIndex = ibt;
+                            if (!__instance.menuItemState[j]) { yardPick = j; break; }
+                    if (yardPick >= 0) __instance.selectedIndex = yardPick;
                     return;
                 }
                 // Use before install: an occupied spot taps to its use.
-                int iowner = -1;
-                // Both preferences share iowner, so once mws_use is found the mws_install pass
+                int spotPick = -1;
+                // Both preferences share spotPick, so once mws_use is found the mws_install pass
                 // ends at once.
                 foreach (var pref in new[] { "mws_use", "mws_install" })
-                    for (int k = 0; k < ctx.Commands.Length && iowner < 0; k++)
+                    for (int k = 0; k < ctx.Commands.Length && spotPick < 0; k++)
                         if (ctx.Commands[k].commandId == pref)
                             for (int j = 0; j < __instance.menuItem.Length; j++)
-                                if (__instance.menuItemState[j] && __instance.menuItem[j].CommandIndex == k) { iowner = j; break; }
-                if (iowner < 0)
+                                if (__instance.menuItemState[j] && __instance.menuItem[j].CommandIndex == k) { spotPick = j; break; }
+                if (spotPick < 0)
                     for (int j = 0; j < __instance.menuItemState.Length; j++)
-                        if (!__instance.menuItemState[j]) { iowner = j; break; }
-                if (iowner >= 0) __instance.selectedIndex = iowner;
+                        if (!__instance.menuItemState[j]) { spotPick = j; break; }
+                if (spotPick >= 0) __instance.selectedIndex = spotPick;
             }
             catch (Exception e) { Log.Warning("[MobileWorkstations] tap: " + e.Message); }
         }
@@ -442,14 +442,14 @@ public static class Patches
                 if (hl != null && !SlotSpec.IsThing(hl))
                 {
                     // A yard block installs on the aimed yard mount.
-                    var oy = Yard.AimedAny(p, out var iy);
+                    var oy = Yard.AimedAny(p, out var yard);
                     if (oy < 0 || !Yard.Placeable(hl)) return true;
                     __result = true;
                     if (Time.time < next) return false;
                     next = Time.time + 0.6f;
                     // Action gives null when the yard cannot take the item here, and a denied
                     // tooltip is shown instead.
-                    if (iy.Action(p, oy, out _) != null) iy.Do(p, oy);
+                    if (yard.Action(p, oy, out _) != null) yard.Do(p, oy);
                     else GameManager.ShowTooltip(p, Localization.Get("mwsCannotInstall"), string.Empty, "ui_denied");
                     return false;
                 }
