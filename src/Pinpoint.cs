@@ -29,9 +29,9 @@ namespace MobileWorkstations
             if (_h.V.entityId == boxVehicle && _slot == boxSlot && box != null && box.gameObject.activeSelf)
                 return;
 
-            var _slot_ = _h.SlotAt(_slot);
+            var _spot = _h.SlotAt(_slot);
             var _module = _h.Get(_slot);
-            if (_slot_ == null || _module == null || !Make())
+            if (_spot == null || _module == null || !Make())
             {
                 Hide();
                 return;
@@ -46,10 +46,10 @@ namespace MobileWorkstations
             var _size = SlotSpec.Size(_module.Block);
             // Each axis is at least 1, so small stations still get a box one block wide.
             box.localScale = new Vector3(Mathf.Max(1f, _size.x), Mathf.Max(1f, _size.y), Mathf.Max(1f, _size.z));
-            box.rotation = _model.rotation * Quaternion.Euler(0f, _slot_.Yaw, 0f);
+            box.rotation = _model.rotation * Quaternion.Euler(0f, _spot.Yaw, 0f);
             // Raised by half its height plus 0.01 so the box rests on the spot instead of being
             // centred in it.
-            box.position = _model.TransformPoint(_slot_.At) + _model.up * (box.localScale.y * 0.5f + 0.01f);
+            box.position = _model.TransformPoint(_spot.At) + _model.up * (box.localScale.y * 0.5f + 0.01f);
             box.gameObject.SetActive(true);
             boxVehicle = _h.V.entityId;
             boxSlot = _slot;

@@ -62,17 +62,17 @@ namespace MobileWorkstations
 		{
 			List<StationRow> result = new List<StationRow>();
 			int carrying = 0;
-			List<List<StationRow>> hosts = new List<List<StationRow>>();
-			foreach (EntityVehicle item in new List<EntityVehicle>(Stations.Joined(_v)))
+			List<List<StationRow>> rowsByVehicle = new List<List<StationRow>>();
+			foreach (EntityVehicle vehicle in new List<EntityVehicle>(Stations.Joined(_v)))
 			{
-				List<StationRow> part = Of(Stations.Of(item));
+				List<StationRow> part = Of(Stations.Of(vehicle));
 				if (part.Count > 0)
 					carrying++;
-				hosts.Add(part);
+				rowsByVehicle.Add(part);
 			}
-			foreach (List<StationRow> part2 in hosts)
+			foreach (List<StationRow> part in rowsByVehicle)
 			{
-				foreach (StationRow row in part2)
+				foreach (StationRow row in part)
 				{
 					// The vehicle name is added only when two or more vehicles carry stations, so
 					// a single carrier keeps plain labels such as "Left, Front".
@@ -97,10 +97,10 @@ namespace MobileWorkstations
 			// Depth is labelled only when the slot span is over 1.5. For example, with zMin -2 and
 			// zMax 2, a slot at z 1.5 gives q = 3.5/4 = 0.875, which is Front; z 0 gives 0.5,
 			// which is Middle.
-			float depth2 = _zMax - _zMin;
-			if (depth2 > 1.5f)
+			float span = _zMax - _zMin;
+			if (span > 1.5f)
 			{
-				float q = (_s.At.z - _zMin) / depth2;
+				float q = (_s.At.z - _zMin) / span;
 				depth = ((q > 0.66f) ? Localization.Get("mwsWhereFront", false, null) : ((q < 0.34f) ? Localization.Get("mwsWhereBack", false, null) : Localization.Get("mwsWhereMiddle", false, null)));
 			}
 			if (lateral != "" && depth != "")
@@ -166,8 +166,7 @@ namespace MobileWorkstations
 				int waiting = 0;
 				if (te.Output != null)
 				{
-					ItemStack[] output = te.Output;
-					foreach (ItemStack stack in output)
+					foreach (ItemStack stack in te.Output)
 					{
 						if (stack != null && !stack.IsEmpty())
 							waiting += ItemCompat.Count(stack);

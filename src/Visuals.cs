@@ -37,8 +37,7 @@ namespace MobileWorkstations
             // The anchor goes under a direct child named "Mesh" when there is one, so it moves
             // with that child.
             Transform mesh = bone.Find("Mesh") ?? bone;
-            GameObject host = new GameObject("MobileWorkstation_" + _block);
-            Transform anchored = host.transform;
+            Transform anchored = new GameObject("MobileWorkstation_" + _block).transform;
             anchored.SetParent(mesh, false);
             // SetParent with false keeps local values, so the world placement has to be set after
             // parenting; the yaw turns only about the frame's up axis.
@@ -87,7 +86,7 @@ namespace MobileWorkstations
         /// The block's physical shape as one box on the vehicle, standing on the floor and
         /// keeping the block's yaw. Returns null when the vehicle has no physics transform
         /// or the slot is hidden. The box is the block's size (shrunk along with the
-        /// visual), capped at the slot's fit, and tagged E_Vehicle.
+        /// visual), trimmed at the slot's fit, and tagged E_Vehicle.
         /// </summary>
         public static GameObject Solid(MobileWorkstations.Host _h, SlotSpec.Slot _slot, string _block, Transform _model)
         {
@@ -114,13 +113,13 @@ namespace MobileWorkstations
             BoxCollider col = solid.AddComponent<BoxCollider>();
             // Each side is trimmed by a small margin but never goes below 0.2; a 1x1x1 size
             // becomes (0.96,0.98,0.96).
-            Vector3 capped = new Vector3(Mathf.Max(0.2f, size.x - 0.04f), Mathf.Max(0.2f, size.y - 0.02f), Mathf.Max(0.2f, size.z - 0.04f));
+            Vector3 trimmed = new Vector3(Mathf.Max(0.2f, size.x - 0.04f), Mathf.Max(0.2f, size.y - 0.02f), Mathf.Max(0.2f, size.z - 0.04f));
             Vector3 lossy = solid.transform.lossyScale;
             // A BoxCollider's size is local and gets multiplied by the lossy scale, so dividing by
             // that scale gives the intended world size; under a parent scaled by 2 the size above
             // becomes (0.48,0.49,0.48), and the 0.0001 floor keeps a zero scale from dividing by
             // zero.
-            col.size = new Vector3(capped.x / Mathf.Max(0.0001f, lossy.x), capped.y / Mathf.Max(0.0001f, lossy.y), capped.z / Mathf.Max(0.0001f, lossy.z));
+            col.size = new Vector3(trimmed.x / Mathf.Max(0.0001f, lossy.x), trimmed.y / Mathf.Max(0.0001f, lossy.y), trimmed.z / Mathf.Max(0.0001f, lossy.z));
             return solid;
         }
 
@@ -134,8 +133,7 @@ namespace MobileWorkstations
             BlockValue block = Block.GetBlockValue(_block, false);
             Transform bone = _y.V.ModelTransform != null ? _y.V.ModelTransform : _y.V.transform;
             Transform mesh = bone.Find("Mesh") ?? bone;
-            GameObject host = new GameObject("MobileYard_" + _block);
-            Transform anchored = host.transform;
+            Transform anchored = new GameObject("MobileYard_" + _block).transform;
             anchored.SetParent(mesh, false);
             anchored.position = bone.TransformPoint(_spot.At);
             anchored.rotation = bone.rotation * Quaternion.Euler(0f, _spot.Yaw, 0f);
