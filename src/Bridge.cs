@@ -160,11 +160,9 @@ namespace MobileWorkstations
                     for (int i = 0; i < host.Modules.Length; i++)
                     {
                         StationTE te = host.Modules[i]?.TE;
-                        Host h;
-                        Module m;
                         // Usable alone decides whether the station is listed; its host and module
                         // outputs are not used here.
-                        if (te != null && StationTakes.Usable(te, out h, out m))
+                        if (te != null && StationTakes.Usable(te, out _, out _))
                         {
                             _into.Add(te);
                         }

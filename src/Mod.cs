@@ -117,8 +117,7 @@ namespace MobileWorkstations
       if (StationList.IsOpen(ui)) { ui.windowManager.Close("mwsStationList"); return; }
       //  An open station window is closed and the list shown once it has gone.
       if (ui != null) {
-        StationTE stOpen;
-        string openSt = Stations.OpenStationWindow(ui, out stOpen);
+        string openSt = Stations.OpenStationWindow(ui, out _);
         if (openSt != null) {
           ui.windowManager.Close(openSt);
           StationList.ShowSoon(_p);
