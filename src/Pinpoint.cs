@@ -20,7 +20,7 @@ namespace MobileWorkstations
         /// <summary>Show over _slot of _h's vehicle; hide if there is no vehicle.</summary>
         public static void Show(Host _h, int _slot)
         {
-            if (!(_h?.V != null))
+            if (_h?.V == null)
             {
                 Hide();
                 return;

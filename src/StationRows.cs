@@ -105,7 +105,7 @@ namespace MobileWorkstations
 			}
 			if (lateral != "" && depth != "")
 				return lateral + ", " + depth;
-			if (!(lateral != ""))
+			if (lateral == "")
 				return depth;
 			return lateral;
 		}

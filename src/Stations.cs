@@ -129,7 +129,7 @@ namespace MobileWorkstations
                     // One and a half metres to the vehicle's right and one metre up.
                     Vector3 at = q.H.V.position + q.H.V.transform.right * 1.5f + Vector3.up;
                     GameManager.Instance.DropContentInLootContainerServer(-1, "DroppedLootContainer",
-                        at, bag.ToArray(), false, new Vector3?(new Vector3(0f, 1f, 0f)));
+                        at, bag.ToArray(), false, Vector3.up);
                     // The slot's block, data and place keys are emptied only after the bag was
                     // dropped, so the station is either in the bag or still in the save, and the
                     // next load finds an empty slot.
