@@ -1,4 +1,4 @@
-// Job 13: the Bridge other mods call; issue 4: StationTakes on the host.
+// The Bridge other mods call, and StationTakes on the host.
 using System.Collections.Generic;
 using MobileWorkstations;
 using UnityEngine;

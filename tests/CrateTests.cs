@@ -1,4 +1,4 @@
-// Job 8: crates on a vehicle's spots and decks, their locks, keypad and saved bytes.
+// Crates on a vehicle's spots and decks, their locks, keypad and saved bytes.
 using System;
 using System.Linq;
 using MobileWorkstations;

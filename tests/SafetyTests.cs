@@ -1,4 +1,4 @@
-// Save safety (job 11) and the Driver's place part: keys through a client's vehicle sync and a
+// Save safety and the Driver's place part: keys through a client's vehicle sync and a
 // collect, aboard items dropped with a destroyed vehicle, the flush before the vehicle save,
 // stations on retired spots.
 using System;
