@@ -96,15 +96,15 @@ namespace MobileWorkstations
         // A crate's top is its base plus its DeckSpec.Tall height, so a crate at Y 1 that is 2
         // tall gives 3; a station gives StationTop, which outranks every crate and marks the
         // square as blocked.
-        int h = Crates.IsCrate(m.Block) ? m.At.Y + DeckSpec.Tall(m.Block) : StationTop;
+        int top = Crates.IsCrate(m.Block) ? m.At.Y + DeckSpec.Tall(m.Block) : StationTop;
         Vector2Int f = DeckSpec.Footprint(m.Block, m.At.Rot);
         for (int x = m.At.X; x < m.At.X + f.x; x++) {
           for (int z = m.At.Z; z < m.At.Z + f.y; z++) {
             int key = d.Key(x, z);
-            int run;
+            int known;
             // Where footprints overlap, the square keeps the highest top, and lower pieces leave
             // no trace in the map.
-            if (!tops.TryGetValue(key, out run) || h > run) tops[key] = h;
+            if (!tops.TryGetValue(key, out known) || top > known) tops[key] = top;
           }
         }
       }
