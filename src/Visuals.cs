@@ -86,7 +86,7 @@ namespace MobileWorkstations
         /// The block's physical shape as one box on the vehicle, standing on the floor and
         /// keeping the block's yaw. Returns null when the vehicle has no physics transform
         /// or the slot is hidden. The box is the block's size (shrunk along with the
-        /// visual), trimmed at the slot's fit, and tagged E_Vehicle.
+        /// visual), capped at the slot's fit, and tagged E_Vehicle.
         /// </summary>
         public static GameObject Solid(MobileWorkstations.Host _h, SlotSpec.Slot _slot, string _block, Transform _model)
         {
